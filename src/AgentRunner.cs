@@ -192,7 +192,7 @@ internal sealed class AgentRunner
 
 		// Any other outcome becomes an error result worded by ForModel, and that outcome is passed
 		// back to the caller.
-		return (new ToolResult(ForModel(agent, outcome.Outcome), true, new StepReport(Array.Empty<string>(), null, Gave: true)), outcome.Outcome);
+		return (new ToolResult(ForModel(agent, outcome.Outcome), true, new StepReport(Array.Empty<string>(), null, Failed: true)), outcome.Outcome);
 	}
 
 	/// <summary>

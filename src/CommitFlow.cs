@@ -163,7 +163,7 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
             var docs = await Git.RunDocsAsync(DocsTask(Git.DocsFolder, files, untracked, diff, jira, about),
                 about.Length > 0 ? about : Ui.CommitDocsShown, cancellationToken);
             // Any end other than Done stops the flow before anything is committed.
-            if (docs.Outcome != AgentOutcomeKind.Done)
+            if (docs.Outcome != TurnOutcome.Answered)
             {
                 Say(Ui.CommitDocsStopped(docs.Outcome));
                 return null;

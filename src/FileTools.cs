@@ -245,7 +245,7 @@ internal sealed class ProjectFileTools
                 " cannot be written by the model in any mode. The file is unchanged; ask the developer" +
                 " to edit it by hand.",
                 true,
-                new StepReport(Array.Empty<string>(), null, SecretsRefused: true));
+                new StepReport(Array.Empty<string>(), null, Failed: true));
         }
 
         // The bytes are encoded once, so the hooks, the prompt and the report all see the same
@@ -263,7 +263,7 @@ internal sealed class ProjectFileTools
             // The hook's refusal text is kept, but its report is replaced.
             return refused! with
             {
-                Report = new([_ui.NotCarriedOut], null, SecretsRefused: true, FilesNotWritten: true)
+                Report = new([_ui.NotCarriedOut], null, Failed: true, Declined: true)
             };
         }
 
@@ -277,7 +277,7 @@ internal sealed class ProjectFileTools
             if (!Ui.IsYes(_terminal.ReadLine()))
             {
                 return new ToolResult($"The developer declined writing '{relative}'. The file is unchanged.",
-                    true, new StepReport([_ui.NotWritten], null, SecretsRefused: true, FilesNotWritten: true));
+                    true, new StepReport([_ui.NotWritten], null, Failed: true, Declined: true));
             }
         }
 

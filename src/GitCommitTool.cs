@@ -214,7 +214,7 @@ internal static class GitFacts
     /// refs/heads/). Null outside a repository, when HEAD is detached, when no upstream is set, or when
     /// the upstream is a local one — there is nothing to compare against then.
     /// </summary>
-    public static async Task<(string Remote, string Base)?> UpstreamAsync(IGit git, CancellationToken ct)
+    public static async Task<(string Remote, string Branch)?> UpstreamAsync(IGit git, CancellationToken ct)
     {
         var branch = await git.RunAsync(["rev-parse", "--abbrev-ref", "HEAD"], ct);
         var name = branch.Output.Trim();

@@ -119,12 +119,12 @@ internal sealed partial class McpHub
             // with an empty URL and no connection attempt.
             if (!project.Servers.TryGetValue(name, out var theirs))
             {
-                _servers.Add(new McpServer(name, "", McpSource.Personal, new(), McpSystem.Unknown)
+                _servers.Add(new McpServer(name, "", McpSource.Personal, new Dictionary<string, string>(), McpSystem.Unknown)
                 { State = McpState.Missing });
                 continue;
             }
             var shipped = McpGroups.SystemOf(theirs.System, theirs.Url);
-            var added = new McpServer(name, theirs.Url, McpSource.Project, new(), shipped,
+            var added = new McpServer(name, theirs.Url, McpSource.Project, new Dictionary<string, string>(), shipped,
                 McpGroups.Effective(shipped, null, ProjectGroups(project, name, theirs))) { State = McpState.NotApproved };
             _servers.Add(added);
             // An approval or refusal only counts for the exact URL it was given for. If the
@@ -495,11 +495,11 @@ internal sealed partial class McpHub
                 // The hint is this program's own, not the server's words.
                 var hint = ui.McpLoginHint(tool.Server, true);
                 return new($"The system '{tool.Server}' needs the developer to sign in again (/mcp login {tool.Server}); {tool.Action} was not carried out.",
-                    true, new([hint], IsError: true));
+                    true, new([hint], Failed: true));
             }
             var said = Ui.OneLine(error.Message, 200);
             return new($"The system '{tool.Server}' did not carry out {tool.Action}: {said}",
-                true, new([ui.McpCallFailed(said)], IsError: true));
+                true, new([ui.McpCallFailed(said)], Failed: true));
         }
 
         // Every call that got an answer is recorded with whether it succeeded.
@@ -521,7 +521,7 @@ internal sealed partial class McpHub
             shown.Add(ui.McpAnswerCut(MaxResultChars, result.Text.Length));
         }
         // The result keeps the server's error flag whether or not the text was cut.
-        return new(text, result.IsError, new(shown, IsError: result.IsError));
+        return new(text, result.IsError, new(shown, Failed: result.IsError));
     }
 
     /// <summary>
@@ -532,7 +532,7 @@ internal sealed partial class McpHub
     {
         // The program may only call reading actions that this server itself listed. Any other
         // request is refused without reaching the server.
-        if (tool.Kind != ToolKind.Read || !server.Tools.Contains(tool))
+        if (tool.Kind != McpActionKind.Read || !server.Tools.Contains(tool))
             return new(tool.Server + "." + tool.Action + " is not a declared reading action", true, true);
         if (server.State != McpState.Connected || server.Connection is not { } connection)
             return new("the system '" + tool.Server + "' is not connected now", true, true);

@@ -66,10 +66,10 @@ sealed class McpLogin
     /// The provider used at connect time: it stores tokens but never opens a browser, and a server
     /// that wants one surfaces as `McpLoginRequiredException` instead of hanging the handshake.
     public static McpAuth Silent(CredentialStore store, string url) => new(
-        cache: new McpTokenCache(store, url, keepFreshNear: false),
-        callbackUri: new Uri("http://127.0.0.1/callback"),
-        authorize: (_, _) => throw new McpLoginRequiredException(),
-        handshakeCeiling: SdkMcpConnection.ConnectCeiling);
+        Tokens: new McpTokenCache(store, url, staged: false),
+        RedirectUri: new Uri("http://127.0.0.1/callback"),
+        Authorize: (_, _) => throw new McpLoginRequiredException(),
+        Ceiling: SdkMcpConnection.ConnectCeiling);
 
     /// Asks which gesture a failure calls for — login again, change the registration, or give up.
     public static McpFailure Classify(Exception error)
@@ -115,16 +115,16 @@ sealed class McpLogin
             terminal.WriteLine(ui.RedirectNotLocal);
             return null;
         }
-        var tokens = new McpTokenCache(store, url, keepFreshNear: true);
+        var tokens = new McpTokenCache(store, url, staged: true);
 
         // Set by the authorize callback, so a timeout message can say whether the user was already
         // sent to the browser.
         bool browserOpened = false;
         var auth = new McpAuth(
-            cache: tokens,
-            callbackUri: new Uri(listener.RedirectUri),
-            handshakeCeiling: LoginCeiling,
-            authorize: async (context, token) =>
+            Tokens: tokens,
+            RedirectUri: new Uri(listener.RedirectUri),
+            Ceiling: LoginCeiling,
+            Authorize: async (context, token) =>
             {
                 browserOpened = true;
                 var url = context.AuthorizationUri.AbsoluteUri;

@@ -16,6 +16,8 @@ internal sealed class McpLoginRequiredException : Exception
 /// <summary>The system refused a sign-in.</summary>
 internal sealed class McpLoginRefusedException : Exception
 {
+    public McpLoginRefusedException(string error) : base("The sign-in was refused: " + error) => Error = error;
+
     public string Error { get; }
 }
 

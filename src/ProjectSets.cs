@@ -207,7 +207,7 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
         // remain in its folder.
         DeleteInside(installed.Folder, Path.Combine(installed.Folder, ManifestFile));
         PruneEmpty(installed.Folder, installed.Folder);
-        return new SetChange(installed.Name, SetOutcome.Removed, installed.Manifest?.Version, Deleted: removed, Edited: edited);
+        return new SetChange(installed.Name, SetOutcome.Removed, installed.Manifest?.Version, Deleted: removed, KeptEdited: edited);
     }
 
     /// <remarks>
@@ -273,7 +273,7 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
         SetManifest manifest = new(version, old?.InstalledAtUtc ?? now, now, kept);
         WriteInside(pp, Path.Combine(pp, ManifestFile), JsonSerializer.SerializeToUtf8Bytes(manifest, ManifestJson));
         return new SetChange(incoming.Name, SetOutcome.Installed, version,
-            Added: added, Replaced: updated, Deleted: deleted, Edited: edited, Stranded: stranded);
+            Added: added, Replaced: updated, Deleted: deleted, KeptEdited: edited, KeptOwn: stranded);
     }
 
     /// <summary>Writes through RealPath — never one of our writes that escapes the project.</summary>

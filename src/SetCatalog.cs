@@ -40,7 +40,11 @@ internal static partial class SetCatalog
     public const string Address = "https://code.example/sets-publisher/quatavia-sets";
 
     /// <summary>The published archive: the whole tree as gzipped tar, body-only, no git anywhere.</summary>
-    private static readonly Uri Archive = new("https://code.example/sets-publisher/quatavia-sets/archive/HEAD.tar.gz");
+    private static readonly Uri Archive = new(Environment.GetEnvironmentVariable(ArchiveVariable) is { Length: > 0 } other
+        ? other.Trim() : "https://code.example/sets-publisher/quatavia-sets/archive/HEAD.tar.gz");
+
+    /// <summary>The setting that points the download at another archive address.</summary>
+    public const string ArchiveVariable = "QUATAVIA_SETS_ARCHIVE";
 
     /// <summary>
     /// How long one download may take before it is reported as failed.
@@ -114,6 +118,41 @@ internal static partial class SetCatalog
         catch (TaskCanceledException) when (!ct.IsCancellationRequested) { return CatalogContent.Failed("timeout"); }
 
         return Read(archive);
+    }
+
+    /// <summary>
+    /// Reads the gzipped tar: below its one top folder, every `sets/NAME/...` file that a set may
+    /// install. The version is the archive's own hash, so a changed catalog reads as a new version.
+    /// </summary>
+    internal static CatalogContent Read(byte[] archive)
+    {
+        var sets = new Dictionary<string, Dictionary<string, byte[]>>(StringComparer.Ordinal);
+        var count = 0;
+        try
+        {
+            using var gzip = new System.IO.Compression.GZipStream(new MemoryStream(archive), System.IO.Compression.CompressionMode.Decompress);
+            using var tar = new System.Formats.Tar.TarReader(gzip);
+            while (tar.GetNextEntry() is { } entry)
+            {
+                if (entry.EntryType is not (System.Formats.Tar.TarEntryType.RegularFile or System.Formats.Tar.TarEntryType.V7RegularFile)) continue;
+                if (++count > MaxFiles) return CatalogContent.Failed("too many files");
+                var parts = entry.Name.Split('/', StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length < 4 || parts[1] != SetsFolder || !IsSafeName(parts[2]) || !IsSetFile(parts[3..])) continue;
+                if (entry.Length > MaxFileBytes) return CatalogContent.Failed("file too large: " + string.Join('/', parts[1..]));
+                using var body = new MemoryStream();
+                entry.DataStream?.CopyTo(body);
+                if (!sets.TryGetValue(parts[2], out var files)) sets[parts[2]] = files = new(StringComparer.Ordinal);
+                files[string.Join('/', parts[3..])] = body.ToArray();
+            }
+        }
+        catch (Exception ex) when (ex is InvalidDataException or FormatException or EndOfStreamException)
+        {
+            return CatalogContent.Failed("archive unreadable");
+        }
+        var version = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(archive))[..12];
+        return new CatalogContent(version, sets.ToDictionary(s => s.Key, s => new CatalogSet(s.Key,
+            s.Value.TryGetValue(DescriptionFile, out var about) ? DescriptionOf(System.Text.Encoding.UTF8.GetString(about)) : null,
+            s.Value), StringComparer.Ordinal), null);
     }
 
     /// <summary>

@@ -7,6 +7,3 @@ internal sealed record SetManifest(
     DateTimeOffset UpdatedAtUtc,
     /// <summary>The files the install placed, keyed by path.</summary>
     Dictionary<string, string> Files);
-
-/// <summary>One installed set: its folder on disk plus what was recorded about placing it.</summary>
-internal sealed record InstalledSet(string Name, string Folder, SetManifest Manifest);

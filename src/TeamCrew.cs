@@ -46,7 +46,7 @@ internal sealed class TeamCrew(
         {
             // A null outcome, or any outcome other than Answered, is shown as an empty error
             // report.
-            var report = outcome?.Outcome == RoleOutcome.Answered
+            var report = outcome?.Outcome == TurnOutcome.Answered
                 ? new StepReport([AgentRunner.Shorten(outcome.Result)], ProjectFileTools.LinesOf(outcome.Result), false)
                 : new StepReport([], null, true);
             // The result is flagged as an error only when there is no result text.

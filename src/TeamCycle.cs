@@ -389,7 +389,7 @@ internal sealed partial class TeamCycle
         if (!run.Ok)
         {
             // On failure, the last five output lines are shown under the failure line.
-            foreach (var detail in run.Output.LinesOf().TakeLast(5))
+            foreach (var detail in ProjectFileTools.LinesOf(run.Output).TakeLast(5))
                 _terminal.WriteLine("    " + detail);
             _view?.Note(line);
             return null;

@@ -48,10 +48,5 @@ internal sealed record ReviewVerdict(bool Approved, IReadOnlyList<string> Change
     }
 }
 
-/// <summary>Eine gelaufene Runde: beteiligte Rollen, Probelauf, Urteil, Dateien und
-/// gegebenenfalls der Bau nach dem Commit.</summary>
-internal sealed record TeamRound(int Number, IReadOnlyList<string> Roles, bool Fix, CheckRun Check,
-    ReviewVerdict Review, IReadOnlyList<string> Files, BuildWait Build = null);
-
 /// <summary>Eine Team-Aufgabe: der Aufgabentext und der gewählte Ablauf.</summary>
 internal sealed record TeamTask(string Text, TeamFlow Flow);
