@@ -67,6 +67,13 @@ internal sealed partial class Ui
     public string EditModeName(bool asksBeforeWrite) => asksBeforeWrite ? T("спрашивать перед записью", "ask before writing") : T("писать без вопросов", "write without asking");
     public string ModeKeyHint => T("shift+tab — режим", "shift+tab: mode");
     public string NewLineHint => T("alt+enter — новая строка", "alt+enter: new line");
+    public string ProgramUsage => T("quatavia — чат в папке проекта; quatavia mcp … — MCP-серверы", "quatavia starts the chat in the project folder; quatavia mcp … manages MCP servers");
+    public string ServerAddressInvalid(string variable, string value) => T($"{variable} не годится: «{value}» (нужен https, http только для этой машины).", $"{variable} is not usable: \"{value}\" (https is needed, http only for this machine).");
+    public string ServerUnreachable(string address, string message) => T($"Сервер {address} недоступен: ", $"The server {address} cannot be reached: ") + OneLine(message, 200);
+    public string ServerRefused(string message) => T("Сервер отказал: ", "The server refused: ") + OneLine(message, 200);
+    public string MachineKeyDropped => T("Ключ этой машины отозван и удалён; подключите её снова.", "This machine's key was revoked and is deleted; connect the machine again.");
+    public string ConnectMachine(string url) => T($"Подключение машины: открываю браузер. Если не открылся: {url}", $"Connecting this machine: opening the browser. If it does not open: {url}");
+    public string MachineConnected(string name) => T($"Машина подключена: {name}", $"Machine connected: {name}");
     public string WaitingForBrowser => T("Жду ответа браузера…", "Waiting for the browser…");
 
     // ---- Slash commands ------------------------------------------------------------------
@@ -264,6 +271,17 @@ internal sealed partial class Ui
         => T($"# Задача {number}", $"# Task {number}") + ", " + startedAt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
     public string LogSteps => T("## Шаги", "## Steps");
     public string LogEnd => T("## Итог", "## Result");
+
+    // ---- Chat --------------------------------------------------------------------------------
+
+    public string StreamBrokeOff => T("Ответ модели оборвался.", "The model's answer broke off.");
+    public string RefusedBudget => T("Бюджет ИИ исчерпан: работа остановлена. /budget — остаток.", "The AI budget is used up: work is stopped. /budget shows what is left.");
+    public string RefusedProviderKey => T("У сервера нет ключа поставщика модели. Сообщите владельцу.", "The server has no key for the model's provider. Tell the owner.");
+    public string RefusedTraffic(DateTimeOffset? resetsAt) => T("Слишком много запросов", "Too many requests")
+        + (resetsAt is { } at ? T($"; снова можно после {at.ToLocalTime():HH:mm}", $"; try again after {at.ToLocalTime():HH:mm}") : "") + ".";
+    public string RefusedOther(string message) => T("Сервер отказал: ", "The server refused: ") + OneLine(message, 200);
+    public string Compacted(int messages) => T($"Разговор сжат: {messages} сообщений заменены кратким изложением.", $"The conversation was compacted: {messages} messages became a summary.");
+    public string CompactFailed => T("Сжать разговор не удалось.", "The conversation could not be compacted.");
 
     // ---- Agents and skills -----------------------------------------------------------------
 

@@ -259,6 +259,9 @@ internal sealed class WorkView : ITerminal, IDisposable
         _lastSecond = -1;
     }
 
+    /// <summary>The token tally the task's summary reads; the chat sessions add to it.</summary>
+    internal TokenTally Tokens => _tokens;
+
     /// <inheritdoc />
     public TerminalStyle Style => _inner.Style;
 
