@@ -64,4 +64,14 @@ public class RulesTests
         Assert.Equal(expected is not null, ok);
         if (ok) Assert.Equal(expected, ServerAddress.Canonical(address!));
     }
+
+    [Fact]
+    public void TextsFollowTheCultureAndStayOnOneSafeLine()
+    {
+        Assert.Equal("Сейчас ничего не выполняется.", Ui.For(new System.Globalization.CultureInfo("ru-RU")).StatusIdle);
+        Assert.Equal("Nothing is running now.", Ui.For(new System.Globalization.CultureInfo("en-US")).StatusIdle);
+        Assert.Equal("a b c", Ui.OneLine("a\r\n  b\tc"));
+        Assert.Equal("abcd…", Ui.OneLine("abcdefgh", 5));
+        Assert.Equal("x?[2Jy\nz", Ui.Printable("x\u001b[2Jy\nz"));
+    }
 }
