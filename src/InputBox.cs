@@ -24,7 +24,8 @@ internal sealed class InputBox
 
     public InputFrame Render(int width, Ui ui, EditMode mode, TerminalStyle style, BudgetReading budget)
     {
-        var inner = Math.Max(1, width - 4);
+        // Room for the text after the frame, its padding and the two-column prompt.
+        var inner = Math.Max(1, width - 6);
         var rows = new List<string> { "╭" + new string('─', width - 2) + "╮" };
         var lines = Text.Split('\n');
         int cursorRow = 0, cursorColumn = 0, offset = 0;
