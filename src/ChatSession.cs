@@ -117,6 +117,8 @@ internal sealed class ChatSession
                 {
                     case StreamEvent.Text t:
                         answer.Append(t.Value);
+                        // An agent's words reach the developer only as its result, so only the main conversation streams.
+                        if (_scope is not null) break;
                         if (View is { } view) view.Text(t.Value); else _terminal.Write(t.Value);
                         break;
                     case StreamEvent.ToolCall call:
@@ -128,7 +130,8 @@ internal sealed class ChatSession
                 }
                 return Task.CompletedTask;
             }, ct);
-            if (View is { } shown) shown.EndText(); else if (answer.Length > 0) _terminal.WriteLine();
+            if (_scope is null && View is { } shown) shown.EndText();
+            else if (_scope is null && answer.Length > 0) _terminal.WriteLine();
 
             if (outcome.End == StreamEnd.Refused)
                 return await RefusedAsync(outcome.Refusal, ct);
