@@ -172,9 +172,9 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
             // catalog key and folder still writes into the existing folder.
             SetChange change = Apply(set with { Name = installed.Name }, installed.Manifest, catalog.Version);
             // Edited and stranded files are not counted, so a set whose only differences are user
-            // edits reports UpToDate.
+            // edits reports AlreadyCurrent, which /sets prints as a success.
             int touched = change.Added.Count + change.Replaced.Count + change.Deleted.Count;
-            done.Add(change.Outcome != SetOutcome.Unsafe ? change with { Outcome = touched == 0 ? SetOutcome.UpToDate : SetOutcome.Updated } : change);
+            done.Add(change.Outcome != SetOutcome.Unsafe ? change with { Outcome = touched == 0 ? SetOutcome.AlreadyCurrent : SetOutcome.Updated } : change);
         }
         return done;
     }

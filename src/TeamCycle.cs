@@ -138,9 +138,9 @@ internal sealed partial class TeamCycle
                     Stage(number, flow, role, fix ? _ui.TeamStepFix : _ui.TeamStepWork(role));
                     var text = fix ? FixTask(task, number, findings) : RoleTask(task, role);
                     var outcome = await _crew.RunRoleAsync(role, text, task.Text, ct);
-                    // A role that ends in anything but Completed stops the cycle at once, and the
+                    // A role that ends in anything but Answered stops the cycle at once, and the
                     // partial round is still recorded with no check or review.
-                    if (outcome.Outcome != TurnOutcome.Completed)
+                    if (outcome.Outcome != TurnOutcome.Answered)
                     {
                         StoppedBy = outcome.Outcome;
                         await AddRoundAsync(number, roles, fix, null, null, before, ct);
@@ -175,7 +175,7 @@ internal sealed partial class TeamCycle
                     // this round, so earlier rounds' work is reviewed as well.
                     var changed = Since(start, await _crew.ChangedAsync(ct));
                     var outcome = await _crew.RunRoleAsync(reviewer, ReviewTask(task, check, changed), task.Text, ct);
-                    if (outcome.Outcome != TurnOutcome.Completed)
+                    if (outcome.Outcome != TurnOutcome.Answered)
                     {
                         StoppedBy = outcome.Outcome;
                         await AddRoundAsync(number, roles, fix, run, null, before, ct);

@@ -340,10 +340,11 @@ internal sealed partial class Ui
     public string SetHookShadowed(string name, string? by) => T($"    хук {name} перекрыт {by ?? "проектом"}", $"    hook {name} is shadowed by {by ?? "the project"}");
     public string SetSkillShadowed(string name, string by) => T($"    навык {name} перекрыт: {by}", $"    skill {name} is shadowed by: {by}");
     public string SetAfterInstallTitle(string name) => T($"Набор {name} добавил:", $"The set {name} brought:");
-    public string SetRulesTemplateQuestion(string file) => T($"Создать {file} из шаблона набора?", $"Create {file} from the set's template?") + YesNo;
-    public string SetRulesTemplatePlaced(string file) => T($"Создан {file}.", $"Created {file}.");
-    public string SetRulesTemplateNotPlaced(string file) => T($"{file} не создан.", $"{file} was not created.");
-    public string SetRulesTemplateKept(string file) => T($"{file} уже есть и сохранён.", $"{file} exists and is kept.");
+    // file is the set's template; what is created or kept is the project's own quatavia.md.
+    public string SetRulesTemplateQuestion(string file) => T($"Создать quatavia.md из шаблона набора {file}?", $"Create quatavia.md from the set's template {file}?") + YesNo;
+    public string SetRulesTemplatePlaced(string file) => T($"Создан quatavia.md из {file}.", $"Created quatavia.md from {file}.");
+    public string SetRulesTemplateNotPlaced(string file) => T($"quatavia.md не создан из {file}.", $"quatavia.md was not created from {file}.");
+    public string SetRulesTemplateKept(string file) => T($"quatavia.md уже есть и сохранён; шаблон набора: {file}.", $"quatavia.md exists and is kept; the set's template: {file}.");
     public IEnumerable<string> SetChangeLines(SetChange change)
     {
         yield return change.Outcome switch

@@ -27,13 +27,15 @@ app.MapGet("/archive/HEAD.tar.gz", () =>
     using (var gzip = new GZipStream(buffer, CompressionLevel.Optimal, leaveOpen: true))
     using (var tar = new TarWriter(gzip, TarEntryFormat.Pax, leaveOpen: true))
     {
-        tar.WriteEntry(new PaxTarEntry(TarEntryType.Directory, TopFolder + "/"));
-        tar.WriteEntry(new PaxTarEntry(TarEntryType.Directory, TopFolder + "/sets/"));
+        // Fixed times keep the archive, and so the catalog version, the same while the folder is.
+        tar.WriteEntry(new PaxTarEntry(TarEntryType.Directory, TopFolder + "/") { ModificationTime = DateTimeOffset.UnixEpoch });
+        tar.WriteEntry(new PaxTarEntry(TarEntryType.Directory, TopFolder + "/sets/") { ModificationTime = DateTimeOffset.UnixEpoch });
         foreach (var (path, full) in Files())
         {
             var entry = new PaxTarEntry(TarEntryType.RegularFile, $"{TopFolder}/sets/{path}")
             {
                 DataStream = new MemoryStream(File.ReadAllBytes(full)),
+                ModificationTime = File.GetLastWriteTimeUtc(full),
                 Mode = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead,
             };
             tar.WriteEntry(entry);
