@@ -223,7 +223,7 @@ static class Model
         var userText = lastUser is null ? "" : TextOf(lastUser);
 
         // The compaction request: a summary made from the messages carried.
-        if (userText.Contains("summary", StringComparison.OrdinalIgnoreCase))
+        if (userText.Contains(ConversationRequestMarker, StringComparison.Ordinal))
         {
             var text = new StringBuilder($"Summary of {list.Count(m => m["role"]?.GetValue<string>() != "system")} messages:\n");
             foreach (var m in list.Where(m => m["role"]?.GetValue<string>() != "system"))
@@ -238,6 +238,11 @@ static class Model
             }
             return new Answer(text.ToString(), []);
         }
+
+        // A review that must answer APPROVE or CHANGES: approved when the request names changed files.
+        if (userText.Contains("exactly APPROVE or exactly CHANGES", StringComparison.Ordinal))
+            return new Answer(userText.Contains("Files changed for the task:", StringComparison.Ordinal)
+                ? "APPROVE\n" : "CHANGES\n- no file was changed for the task\n", []);
 
         // `call TOOL {json}` lines become tool calls when the request offers TOOL.
         var offered = (tools ?? []).Select(t => t?["function"]?["name"]?.GetValue<string>()).OfType<string>().ToHashSet();
