@@ -17,7 +17,7 @@ internal sealed class CredentialStore(string directory)
 
     /// <summary><c>~/.quatavia</c>.</summary>
     public static string DefaultDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".quatavia");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), ".quatavia");
 
     public string Directory { get; } = directory;
 

@@ -390,7 +390,7 @@ internal sealed partial class Ui
         "quatavia mcp add NAME URL [--groups a,b] [--header Name: value] | list | remove NAME | login NAME | logout NAME");
     public string McpSlashUsage => T("/mcp [enable | login | logout ИМЯ]", "/mcp [enable | login | logout NAME]");
     public string McpUrlNotUsable => T("Адрес не годится: нужен https (http только для этой машины).", "The address is not usable: https is needed (http only for this machine).");
-    public string McpNameNotUsable(string name, int max) => T($"Имя «{name}» не годится: латиница, цифры, - и _, до {max} знаков.", $"The name \"{name}\" is not usable: letters, digits, - and _, up to {max} characters.");
+    public string McpNameNotUsable(string name, int max) => T($"Имя «{name}» не годится: латиница, цифры и -, до {max} знаков.", $"The name \"{name}\" is not usable: letters, digits and -, up to {max} characters.");
     public string McpAdded(string name, string url) => T($"Сервер {name} добавлен: {url}", $"Server {name} added: {url}");
     public string McpReplaced(string name, string url) => T($"Сервер {name} заменён: {url}", $"Server {name} replaced: {url}");
     public string McpRemoved(string name) => T($"Сервер {name} удалён.", $"Server {name} removed.");
@@ -398,7 +398,7 @@ internal sealed partial class Ui
     public string McpGroupsNotSupported => T("Группы есть только у GitHub, GitLab и Atlassian.", "Only GitHub, GitLab and Atlassian have groups.");
     public string McpGroupsUnknown(IReadOnlyList<string> stray, IReadOnlyList<string> known) => T($"Неизвестные группы: {List(stray)}. Есть: {List(known)}", $"Unknown groups: {List(stray)}. Known: {List(known)}");
     public string McpGroupsChosen(IReadOnlyList<string>? groups) => T("Группы: ", "Groups: ") + (groups is null ? T("все", "all") : List(groups));
-    public string McpGitHubKey => T("GitHub: добавьте --header \"Authorization: Bearer ${GITHUB_TOKEN}\" или войдите: quatavia mcp login", "GitHub: add --header \"Authorization: Bearer ${GITHUB_TOKEN}\" or sign in: quatavia mcp login");
+    public string McpGitHubKey => T("GitHub: добавьте --header \"Authorization: Bearer ${GITHUB_PAT}\" или войдите: quatavia mcp login", "GitHub: add --header \"Authorization: Bearer ${GITHUB_PAT}\" or sign in: quatavia mcp login");
     public string McpGitLabNeeds => T("GitLab: нужен вход (quatavia mcp login) или заголовок с токеном.", "GitLab: a sign-in (quatavia mcp login) or a token header is needed.");
     public string McpLoginAfterAdd(string name) => T($"Войти: quatavia mcp login {name}", $"Sign in: quatavia mcp login {name}");
     public string McpListPersonal(string name, string url, IReadOnlyList<string> headers, bool enabled)
