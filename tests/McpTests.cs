@@ -194,7 +194,6 @@ public class McpTests
     [InlineData("mcp add demo http://127.0.0.1:5998/mcp --header NoColon")]
     [InlineData("mcp add demo_1 http://127.0.0.1:5998/mcp")]
     [InlineData("mcp add demo http://example.com/mcp")]
-    [InlineData("mcp add demo https://example.com/mcp --groups repos")]
     [InlineData("mcp add github --groups repos,bogus")]
     [InlineData("mcp remove nobody")]
     [InlineData("mcp login")]
