@@ -105,12 +105,14 @@ internal sealed class ChatSession
         {
             var route = await _route(ct);
             var tools = Tools();
-            if (ConversationLimits.LengthOf(System(), _history, tools) >= route.Limits.CompactAt)
-                await CompactAsync(ct);
+            var system = System();
+            if (ConversationLimits.LengthOf(system, _history, tools) >= route.Limits.CompactAt
+                && await CompactAsync(ct) == CompactOutcome.Compacted)
+                system = System();
 
             var answer = new StringBuilder();
             var calls = new List<StreamEvent.ToolCall>();
-            var request = new WireRequest(System(), [.. _history], tools, true, null, route.Role);
+            var request = new WireRequest(system, [.. _history], tools, true, null, route.Role);
             var outcome = await _server.StreamAsync(_accessToken, request, route.Name, e =>
             {
                 switch (e)
@@ -311,7 +313,7 @@ internal sealed class ChatSession
             RefusalKind.BudgetExhausted => _ui.RefusedBudget,
             RefusalKind.ProviderKeyMissing => _ui.RefusedProviderKey,
             RefusalKind.TrafficLimit => _ui.RefusedTraffic(refusal?.ResetsAtUtc),
-            _ => _ui.RefusedOther(refusal?.Message ?? string.Empty),
+            _ => _ui.ServerRefused(refusal?.Message ?? string.Empty),
         }));
         if (kind != RefusalKind.BudgetExhausted) return TurnOutcome.Refused;
         await _budget.RefreshAsync(ct);

@@ -279,7 +279,6 @@ internal sealed partial class Ui
     public string RefusedProviderKey => T("У сервера нет ключа поставщика модели. Сообщите владельцу.", "The server has no key for the model's provider. Tell the owner.");
     public string RefusedTraffic(DateTimeOffset? resetsAt) => T("Слишком много запросов", "Too many requests")
         + (resetsAt is { } at ? T($"; снова можно после {at.ToLocalTime():HH:mm}", $"; try again after {at.ToLocalTime():HH:mm}") : "") + ".";
-    public string RefusedOther(string message) => T("Сервер отказал: ", "The server refused: ") + OneLine(message, 200);
     public string Compacted(int messages) => T($"Разговор сжат: {messages} сообщений заменены кратким изложением.", $"The conversation was compacted: {messages} messages became a summary.");
     public string CompactFailed => T("Сжать разговор не удалось.", "The conversation could not be compacted.");
 
