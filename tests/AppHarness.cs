@@ -47,6 +47,10 @@ internal sealed class FakeServer : HttpMessageHandler
     public static string? LastToolResult(JsonObject request)
         => request["messages"]!.AsArray().LastOrDefault() is JsonObject m && (string?)m["role"] == "tool" ? (string?)m["content"] : null;
 
+    /// <summary>The text of the newest user message in a chat request.</summary>
+    public static string LastUserText(JsonObject request)
+        => (string?)request["messages"]!.AsArray().Last(m => (string?)m!["role"] == "user")!["content"] ?? "";
+
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         var path = request.RequestUri!.AbsolutePath;

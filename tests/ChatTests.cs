@@ -14,9 +14,6 @@ public class ChatTests
             ? [FakeServer.Text("tool said: " + result)]
             : [FakeServer.Call(tool, arguments)];
 
-    private static string LastUserText(JsonObject request)
-        => (string?)request["messages"]!.AsArray().Last(m => (string?)m!["role"] == "user")!["content"] ?? "";
-
     [Theory]
     [InlineData("n", "old")]
     [InlineData("y", "new")]
@@ -73,9 +70,9 @@ public class ChatTests
     {
         using var app = AppHarness.SignedIn();
         app.Write("big.txt", new string('x', ConversationLimits.Default.CompactAt + 1000));
-        app.Server.Model = request => LastUserText(request).Contains(ConversationSummary.Request)
+        app.Server.Model = request => FakeServer.LastUserText(request).Contains(ConversationSummary.Request)
             ? [FakeServer.Text("we read big.txt")]
-            : FakeServer.LastToolResult(request) is not null || LastUserText(request) == ConversationSummary.Continue
+            : FakeServer.LastToolResult(request) is not null || FakeServer.LastUserText(request) == ConversationSummary.Continue
                 ? [FakeServer.Text("finished")]
                 : [FakeServer.Call("read_file", new { path = "big.txt" })];
         var (_, output) = await app.RunAsync(["read big.txt", "/context", "/exit"]);
@@ -94,7 +91,7 @@ public class ChatTests
         Assert.Contains("Nothing to compact.", output);
         Assert.Contains("The conversation was compacted: 2 messages became a summary.", output);
         Assert.Contains("Messages in the conversation: 1", output);
-        Assert.Contains(ConversationSummary.Request, LastUserText(app.Server.Chats[^1]));
+        Assert.Contains(ConversationSummary.Request, FakeServer.LastUserText(app.Server.Chats[^1]));
     }
 
     [Fact]
@@ -107,7 +104,7 @@ public class ChatTests
         var (_, output) = await app.RunAsync(["@lister what is here", "/context", "/exit"]);
         var first = app.Server.Chats[0];
         Assert.Contains("You list the files.", (string?)first["messages"]![0]!["content"]);
-        Assert.Equal("what is here", LastUserText(first));
+        Assert.Equal("what is here", FakeServer.LastUserText(first));
         Assert.Equal(["list_files"], first["tools"]!.AsArray().Select(t => (string?)t!["function"]!["name"]));
         Assert.Contains("@lister is done.", output);
         Assert.Contains("Messages in the conversation: 0", output);

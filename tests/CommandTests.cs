@@ -8,9 +8,6 @@ public class CommandTests
 {
     private static readonly Ui En = Ui.For(new System.Globalization.CultureInfo("en-US"));
 
-    private static string LastUserText(JsonObject request)
-        => (string?)request["messages"]!.AsArray().Last(m => (string?)m!["role"] == "user")!["content"] ?? "";
-
     private static void InOrder(string output, params string[] parts)
     {
         var at = 0;
@@ -97,7 +94,7 @@ public class CommandTests
         app.Write(".quatavia/skills/hidden/SKILL.md", "---\nuser-invocable: false\n---\nSecret.");
         var (_, output) = await app.RunAsync([line, "/exit"]);
         Assert.Contains(said, output);
-        Assert.Equal(sent, app.Server.Chats.Select(LastUserText).SingleOrDefault());
+        Assert.Equal(sent, app.Server.Chats.Select(FakeServer.LastUserText).SingleOrDefault());
     }
 
     [Fact]

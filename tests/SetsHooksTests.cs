@@ -45,13 +45,10 @@ public class SetsHooksTests
         ("demo/skills/notes/SKILL.md", "---\ndescription: Notes\n---\nNOTES-BODY"),
     ];
 
-    private static string LastUserText(JsonObject request)
-        => (string?)request["messages"]!.AsArray().Last(m => (string?)m!["role"] == "user")!["content"] ?? "";
-
     /// <summary>A model that calls write_file on the path named in a "write PATH" task, then says what the tool answered.</summary>
     private static IEnumerable<object> Writer(JsonObject request)
         => FakeServer.LastToolResult(request) is { } result ? [FakeServer.Text("tool said: " + result)]
-            : LastUserText(request) is var text && text.StartsWith("write ", StringComparison.Ordinal)
+            : FakeServer.LastUserText(request) is var text && text.StartsWith("write ", StringComparison.Ordinal)
                 ? [FakeServer.Call("write_file", new { path = text[6..], content = "x" })]
                 : [FakeServer.Text("ok")];
 
@@ -71,7 +68,7 @@ public class SetsHooksTests
         Assert.Contains("demo " + change.Version + " — Demo set (1 skills, 1 agents, 1 hooks)", output);
         Assert.Contains("@reviewer — Reviews [set demo]", output);
         Assert.Contains("/notes — Notes [set demo]", output);
-        Assert.Contains(app.Server.Chats, c => LastUserText(c) == "NOTES-BODY");
+        Assert.Contains(app.Server.Chats, c => FakeServer.LastUserText(c) == "NOTES-BODY");
         Assert.Contains("The hook guard denies: write_file secrets/k.txt", output);
         Assert.False(File.Exists(Path.Combine(app.Root, "secrets", "k.txt")));
     }

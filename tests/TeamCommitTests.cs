@@ -36,9 +36,6 @@ public class TeamCommitTests
         return bare;
     }
 
-    private static string LastUserText(JsonObject request)
-        => (string?)request["messages"]!.AsArray().Last(m => (string?)m!["role"] == "user")!["content"] ?? "";
-
     [Fact]
     public async Task TeamRunsRolesCheckReviewFixRoundThenCommitsAndPushes()
     {
@@ -50,7 +47,7 @@ public class TeamCommitTests
         var reviews = 0;
         app.Server.Model = request =>
         {
-            var task = LastUserText(request);
+            var task = FakeServer.LastUserText(request);
             if (FakeServer.LastToolResult(request) is not null) return [FakeServer.Text("done")];
             if (task.Contains("role of an QuataVia team cycle, round 2"))
                 return [FakeServer.Call("write_file", new { path = "feature.txt", content = "good, renamed\n" })];
@@ -81,7 +78,7 @@ public class TeamCommitTests
         app.Write("app.txt", "a login form with two fields\n");
         app.Server.Model = request =>
         {
-            var task = LastUserText(request);
+            var task = FakeServer.LastUserText(request);
             if (FakeServer.LastToolResult(request) is not null) return [FakeServer.Text("done")];
             if (task.Contains("You are the documentation role"))
                 return [FakeServer.Call("write_file", new { path = "docs/CHANGELOG.md", content = "- ABC-123 login\n" })];
@@ -124,7 +121,7 @@ public class TeamCommitTests
         app.Write("app.txt", change);
         app.Server.Model = request =>
         {
-            var task = LastUserText(request);
+            var task = FakeServer.LastUserText(request);
             if (FakeServer.LastToolResult(request) is not null) return [FakeServer.Text("done")];
             if (task.Contains("You are the documentation role"))
                 return [FakeServer.Call("write_file", new { path = docsPath, content = "x\n" })];
@@ -287,7 +284,7 @@ public class TeamCommitTests
         app.Write("app.txt", "a receive b\n");
         app.Server.Model = request =>
         {
-            var task = LastUserText(request);
+            var task = FakeServer.LastUserText(request);
             if (FakeServer.LastToolResult(request) is not null) return [FakeServer.Text("done")];
             if (task.Contains("Post a comment to the Jira issue ABC-123"))
                 return [FakeServer.Call(McpNames.Wire("atlassian", "addCommentToJiraIssue"), new { issueIdOrKey = "ABC-123", commentBody = task.Split("---\n")[1].Trim() })];
@@ -306,5 +303,5 @@ public class TeamCommitTests
 
     /// <summary>The user text of the first request whose task holds the words.</summary>
     private static string FindTask(AppHarness app, string words)
-        => app.Server.Chats.Select(LastUserText).First(t => t.Contains(words));
+        => app.Server.Chats.Select(FakeServer.LastUserText).First(t => t.Contains(words));
 }
