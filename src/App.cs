@@ -177,7 +177,7 @@ internal sealed class App(AppEnvironment env)
             view.DiscardTask();
             return;
         }
-        var done = outcome is TurnOutcome.Answered or TurnOutcome.Completed;
+        var done = outcome is TurnOutcome.Answered;
         if (done)
             foreach (var asked in view.TakeAsked()) pending.Enqueue(asked);
         view.EndTask(done, outcome);

@@ -158,7 +158,7 @@ internal sealed class ChatSession
             if (calls.Count == 0)
             {
                 LastAnswer = answer.ToString();
-                return answer.Length > 0 ? TurnOutcome.Answered : TurnOutcome.Completed;
+                return TurnOutcome.Answered;
             }
 
             if (_scope is not null && steps + calls.Count > _scope.MaxToolCalls)
@@ -196,7 +196,7 @@ internal sealed class ChatSession
                 try
                 {
                     view.Run(shown[n]);
-                    var (result, outcome) = await _agents!.RunForModelAsync(x.c.Input!.Value, ct);
+                    var (result, outcome) = await RunAsync(x.c.Call.Name, x.c.Input!.Value, ct);
                     if (outcome == TurnOutcome.BudgetStopped) stop = outcome;
                     view.EndStep(result, shown[n]);
                     results[x.i] = ResultBlock(x.c.Call, result);

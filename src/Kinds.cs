@@ -19,8 +19,6 @@ internal enum TurnOutcome
     Interrupted,
     /// <summary>The person cancelled the turn.</summary>
     Cancelled,
-    /// <summary>The work finished without a text answer.</summary>
-    Completed,
 }
 
 /// <summary>Where one tool step stands in the work view.</summary>
@@ -69,7 +67,7 @@ internal enum WriteVerdict { NoHook, Confirmed, Refused }
 internal enum StreamEnd { Answered, ToolCalls, Length, Refused, Interrupted }
 
 /// <summary>What one set install, update or removal did.</summary>
-internal enum SetOutcome { Installed, Updated, Removed, AlreadyCurrent, AlreadyInstalled, UpToDate, NotInstalled, NotInCatalog, CatalogUnavailable, Unsafe }
+internal enum SetOutcome { Installed, Updated, Removed, AlreadyCurrent, AlreadyInstalled, NotInstalled, NotInCatalog, CatalogUnavailable, Unsafe }
 
 /// <summary>The kinds of server refusal the program words itself.</summary>
 internal enum RefusalKind { BudgetExhausted, ProviderKeyMissing, TrafficLimit, Other }

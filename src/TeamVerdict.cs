@@ -1,7 +1,7 @@
 /*
  * Result records for team rounds. CheckRun decides whether a check run is green. ReviewVerdict
  * turns a reviewer's free-text answer into approval, a list of requested changes and a well-formed
- * flag. TeamRound and TeamTask bundle one round and one task.
+ * flag. TeamTask bundles one task and its flow.
  */
 using System;
 using System.Collections.Generic;

@@ -188,7 +188,7 @@ internal sealed partial class Ui
     public string ListedEntries(int files, int folders, IReadOnlyList<string> shown, int more)
         => T($"файлов: {files}, папок: {folders}", $"{files} files, {folders} folders")
             + (shown.Count > 0 ? ": " + List(shown) : "") + (more > 0 ? T($" и ещё {more}", $" and {more} more") : "");
-    public string DeveloperOnlyFile(string path) => T($"{path} — файл только для разработчика, не читается.", $"{path} is the developer's own file and is not read.");
+    public string DeveloperOnlyFile(string path) => T($"{path} — файл только для разработчика, не записывается.", $"{path} is the developer's own file and is not written.");
     public string DeveloperFilesChangedByCommand => T("Команда изменила файлы разработчика:", "The command changed the developer's own files:");
     public string DeveloperFileChanged(string file) => T($"  изменён {file}", $"  changed {file}");
     public string DeveloperFileAdded(string file) => T($"  добавлен {file}", $"  added {file}");
@@ -263,7 +263,15 @@ internal sealed partial class Ui
     public string ReportNotDone => T("Не сделано:", "Not done:");
     public string ReportNothingUndone => T("  всё сделано", "  nothing");
     public string ReportDeclined(string step) => T($"  · отклонено: {step}", $"  · declined: {step}");
-    public string ReportStopped(TurnOutcome outcome) => T($"  · остановлено: {outcome}", $"  · stopped: {outcome}");
+    public string ReportStopped(TurnOutcome outcome) => T("  · остановлено: ", "  · stopped: ") + OutcomeName(outcome);
+    private string OutcomeName(TurnOutcome outcome) => outcome switch
+    {
+        TurnOutcome.Refused => T("отказано", "refused"),
+        TurnOutcome.Stopped => T("не доведено до конца", "not finished"),
+        TurnOutcome.BudgetStopped => T("бюджет ИИ исчерпан", "the AI budget is used up"),
+        TurnOutcome.Interrupted => T("ответ модели оборвался", "the model's answer broke off"),
+        _ => T("отменено", "cancelled"),
+    };
     public string ReportUnsent(string words) => T($"  · не отправлено: {OneLine(words, 120)}", $"  · not sent: {OneLine(words, 120)}");
     public string ReportRetries(int retries) => T($"Повторов запроса: {retries}", $"Request retries: {retries}");
     public string ReportLog(string log) => T($"Журнал: {log}", $"Log: {log}");
@@ -351,7 +359,7 @@ internal sealed partial class Ui
             SetOutcome.Installed => T($"Набор {change.Name} {change.Version} установлен.", $"Set {change.Name} {change.Version} installed."),
             SetOutcome.Updated => T($"Набор {change.Name} обновлён до {change.Version}.", $"Set {change.Name} updated to {change.Version}."),
             SetOutcome.Removed => T($"Набор {change.Name} удалён.", $"Set {change.Name} removed."),
-            SetOutcome.AlreadyCurrent or SetOutcome.UpToDate => T($"Набор {change.Name} уже свежий.", $"Set {change.Name} is up to date."),
+            SetOutcome.AlreadyCurrent => T($"Набор {change.Name} уже свежий.", $"Set {change.Name} is up to date."),
             SetOutcome.AlreadyInstalled => T($"Набор {change.Name} уже установлен; /sets update {change.Name}.", $"Set {change.Name} is already installed; /sets update {change.Name}."),
             SetOutcome.NotInstalled => T($"Набор {change.Name} не установлен.", $"Set {change.Name} is not installed."),
             SetOutcome.NotInCatalog => T($"В каталоге нет набора {change.Name}.", $"The catalog has no set {change.Name}."),
@@ -381,7 +389,18 @@ internal sealed partial class Ui
     public string HookConfirm => T("Разрешить?", "Allow it?") + YesNo;
     public string HookConfirmResult => T("Передать результат модели?", "Pass the result to the model?") + YesNo;
     public string HookNotInEffect(string location, HookProblem problem)
-        => T($"Правило хука не действует ({location}): {problem.Kind}", $"A hook rule is not in effect ({location}): {problem.Kind}") + (problem.Value is { } v ? $" «{v}»" : "");
+        => T($"Правило хука не действует ({location}): ", $"A hook rule is not in effect ({location}): ") + problem.Kind switch
+        {
+            HookProblemKind.Unreadable => T("файл не читается", "the file cannot be read"),
+            HookProblemKind.NoHeader => T("нет заголовка между строками ---", "no header between --- lines"),
+            HookProblemKind.NoEvent => T("не указано событие", "no event"),
+            HookProblemKind.NoTool => T("не указан инструмент", "no tool"),
+            HookProblemKind.NoAction => T("не указано действие", "no action"),
+            HookProblemKind.UnknownKey => T("неизвестный ключ", "unknown key"),
+            HookProblemKind.UnknownEvent => T("неизвестное событие", "unknown event"),
+            HookProblemKind.UnknownTool => T("неизвестный инструмент", "unknown tool"),
+            _ => T("неизвестное действие", "unknown action"),
+        } + (problem.Value is { } v ? $" «{v}»" : "");
 
     // ---- MCP -------------------------------------------------------------------------------
 
@@ -500,7 +519,7 @@ internal sealed partial class Ui
     public string TeamStepReview => T("ревью", "review");
     public string TeamStepCommit => T("коммит", "commit");
     public string TeamStepBuild => T("сборка CI", "CI build");
-    public string TeamRoleStopped(string role, TurnOutcome outcome) => T($"Роль {RoleName(role)} остановилась: {outcome}", $"The role {RoleName(role)} stopped: {outcome}");
+    public string TeamRoleStopped(string role, TurnOutcome outcome) => T($"Роль {RoleName(role)} остановилась: ", $"The role {RoleName(role)} stopped: ") + OutcomeName(outcome);
     public string TeamCheckDeclined(string check) => T($"Проверка «{check}» отклонена; команда остановлена.", $"The check \"{check}\" was declined; the team stopped.");
     public string TeamReviewChanges(int count, bool wellFormed)
         => T($"Ревью просит изменений: {count}", $"The review asks for {count} changes") + (wellFormed ? "" : T(" (ответ не по форме)", " (the answer was not well formed)"));
@@ -539,7 +558,7 @@ internal sealed partial class Ui
     public string CommitStepDocs => T("документация", "documentation");
     public string CommitStepJira(string key) => T($"комментарий в {key}", $"comment on {key}");
     public string CommitDocsShown => T("Обнови документацию для этих изменений.", "Update the documentation for these changes.");
-    public string CommitDocsStopped(TurnOutcome outcome) => T($"Документация не готова: {outcome}", $"The documentation is not done: {outcome}");
+    public string CommitDocsStopped(TurnOutcome outcome) => T("Документация не готова: ", "The documentation is not done: ") + OutcomeName(outcome);
     public string CommitDocsOutside(string folder, IReadOnlyList<string> files) => T($"Роль документации писала вне {folder}: {List(files)}", $"The documentation role wrote outside {folder}: {List(files)}");
     public string CommitDocsDone(IReadOnlyList<string> files) => T("Документация: ", "Documentation: ") + List(files);
     public string CommitDocsNone => T("Документация не менялась.", "The documentation did not change.");

@@ -107,7 +107,21 @@ public class ChatTests
         Assert.Equal("what is here", FakeServer.LastUserText(first));
         Assert.Equal(["list_files"], first["tools"]!.AsArray().Select(t => (string?)t!["function"]!["name"]));
         Assert.Contains("@lister is done.", output);
+        Assert.Contains("↑200 ↓40 tokens", output);
         Assert.Contains("Messages in the conversation: 0", output);
+    }
+
+    [Fact]
+    public async Task AnAgentThatEndsWithoutWordsHasFinished()
+    {
+        using var app = AppHarness.SignedIn();
+        app.Write(".quatavia/agents/lister.md", "You list the files.");
+        app.Server.Model = request => ((string?)request["messages"]![0]!["content"])!.Contains("You list the files.")
+            ? [FakeServer.Text("")]
+            : CallsOnce(AgentRunner.CallAgent, new { agent = "lister", task = "look" })(request);
+        var (_, output) = await app.RunAsync(["ask lister", "/exit"]);
+        Assert.Equal("", FakeServer.LastToolResult(app.Server.Chats[^1]));
+        Assert.Contains("1 steps, 0 errors", output);
     }
 
     [Theory]
@@ -132,7 +146,7 @@ public class ChatTests
         var (_, output) = await app.RunAsync(["@lister list forever", "/exit"]);
         Assert.Equal(3, app.Server.Chats.Count);
         Assert.Contains("Stopped after", output);
-        Assert.Contains("stopped: Stopped", output);
+        Assert.Contains("stopped: not finished", output);
     }
 
     [Fact]
@@ -153,7 +167,7 @@ public class ChatTests
         Assert.Equal(0, code);
         Assert.True(cancelled);
         Assert.False(app.CancelCurrentTurn());
-        Assert.Contains("stopped: Cancelled", terminal.Output);
+        Assert.Contains("stopped: cancelled", terminal.Output);
         Assert.Contains("Messages in the conversation: 1", terminal.Output);
     }
 }

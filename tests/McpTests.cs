@@ -38,8 +38,6 @@ public class McpTests
         return hub;
     }
 
-    // ---- job 16 ----
-
     [Fact]
     public async Task APersonalServerIsAskedAboutOnceReachedAtStartAndShownByMcp()
     {
@@ -86,19 +84,17 @@ public class McpTests
         Assert.Contains(sent ? action + " done" : "declined", FakeServer.LastToolResult(app.Server.Chats[^1]));
     }
 
-    [Theory]
-    [InlineData("delete_branch", "{}", "gh.delete_*")]
-    [InlineData("list_issues", "{\"mode\":\"force\"}", "")]
-    public async Task RiskyCallsAreAskedEvenWhenAllowed(string action, string input, string allowed)
+    [Fact]
+    public async Task RiskyCallsAreAskedEvenWhenAllowed()
     {
         using var app = AppHarness.SignedIn();
         app.Write(".quatavia/mcp.json", "{\"servers\":{\"gh\":{\"url\":\"http://127.0.0.1:5998/mcp\"}}}");
-        var connection = new FakeConnection(action, "create_other");
+        var connection = new FakeConnection("delete_branch", "create_other");
         var terminal = new ScriptedTerminal(["y", "n"]);
         var hub = await StartedHub(app, Connects(connection), terminal);
 
-        var result = await hub.CallAsync(hub.Find("mcp__gh__" + action)!, JsonDocument.Parse(input).RootElement,
-            McpAllowList.Parse("# Allowed system actions\n- " + allowed + "\n"), CancellationToken.None);
+        var result = await hub.CallAsync(hub.Find("mcp__gh__delete_branch")!, Schema,
+            McpAllowList.Parse("# Allowed system actions\n- gh.delete_*\n"), CancellationToken.None);
         Assert.True(result.IsError);
         Assert.Empty(connection.Calls);
 
@@ -164,8 +160,6 @@ public class McpTests
         Assert.EndsWith(ends, result.Text);
         Assert.InRange(result.Text.Length, McpHub.MaxResultChars, McpHub.MaxResultChars + 200);
     }
-
-    // ---- job 17 ----
 
     [Fact]
     public async Task AddListAndRemoveKeepThePersonalListWithoutHeaderValues()

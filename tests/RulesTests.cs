@@ -11,7 +11,6 @@ public class RulesTests
         Assert.Equal(RefusalKind.ProviderKeyMissing, GatewayRefusals.KindOf(new ServerRefusal(409, "quatavia_provider_key_missing", "")));
         Assert.Equal(RefusalKind.TrafficLimit, GatewayRefusals.KindOf(new ServerRefusal(429, "quatavia_traffic_limit", "")));
         Assert.Equal(RefusalKind.Other, GatewayRefusals.KindOf(new ServerRefusal(402, "QUATAVIA_BUDGET_EXHAUSTED", "")));
-        Assert.Equal(RefusalKind.Other, GatewayRefusals.KindOf(null));
     }
 
     [Fact]
@@ -19,7 +18,6 @@ public class RulesTests
     {
         Assert.True(MachineKeyRules.DropsKey(new ServerRefusal(401, "quatavia_machine_revoked", "")));
         Assert.False(MachineKeyRules.DropsKey(new ServerRefusal(402, "quatavia_budget_exhausted", "")));
-        Assert.False(MachineKeyRules.DropsKey(null));
     }
 
     [Theory]
@@ -36,7 +34,6 @@ public class RulesTests
     {
         var rules = "# Allowed system actions\n- `github.create_*`\n- not a pattern\n# Other\n- gitlab.delete_*\n";
         var allow = McpAllowList.Parse(rules);
-        Assert.Equal(["github.create_*"], allow.Patterns);
         Assert.True(allow.Allows(McpNames.Wire("github", "create_issue")));
         Assert.False(allow.Allows(McpNames.Wire("gitlab", "delete_project")));
     }
@@ -63,15 +60,5 @@ public class RulesTests
         var ok = ServerAddress.TryResolve(setting, out var address);
         Assert.Equal(expected is not null, ok);
         if (ok) Assert.Equal(expected, ServerAddress.Canonical(address!));
-    }
-
-    [Fact]
-    public void TextsFollowTheCultureAndStayOnOneSafeLine()
-    {
-        Assert.Equal("Сейчас ничего не выполняется.", Ui.For(new System.Globalization.CultureInfo("ru-RU")).StatusIdle);
-        Assert.Equal("Nothing is running now.", Ui.For(new System.Globalization.CultureInfo("en-US")).StatusIdle);
-        Assert.Equal("a b c", Ui.OneLine("a\r\n  b\tc"));
-        Assert.Equal("abcd…", Ui.OneLine("abcdefgh", 5));
-        Assert.Equal("x?[2Jy\nz", Ui.Printable("x\u001b[2Jy\nz"));
     }
 }

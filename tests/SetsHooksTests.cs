@@ -90,13 +90,28 @@ public class SetsHooksTests
         Assert.Contains(told, FakeServer.LastToolResult(app.Server.Chats[^1]));
     }
 
+    [Fact]
+    public async Task AgentsCalledTogetherPassTheHooksToo()
+    {
+        using var app = AppHarness.SignedIn();
+        app.Write(".quatavia/agents/lister.md", "---\ntools: list_files\n---\nYou list the files.");
+        app.Write(".quatavia/hooks/rule.md", "---\nevent: before_tool\ntool: call_agent\naction: deny\n---\n");
+        object Call(int i) => new { index = i, id = "call-" + i, function = new { name = AgentRunner.CallAgent, arguments = "{\"agent\":\"lister\",\"task\":\"look\"}" } };
+        app.Server.Model = request => FakeServer.LastToolResult(request) is { } result
+            ? [FakeServer.Text("told: " + result)]
+            : [new { choices = new[] { new { delta = new { tool_calls = new[] { Call(0), Call(1) } }, finish_reason = "tool_calls" } } }];
+        await app.RunAsync(["look twice", "/exit"]);
+        Assert.Equal(2, app.Server.Chats.Count);
+        Assert.Contains("forbids this call", FakeServer.LastToolResult(app.Server.Chats[^1]));
+    }
+
     [Theory]
-    [InlineData("event: before_tool\ntool: list_files\naction: deny", "NoHeader")]
-    [InlineData("---\nwhen: always\n---", "UnknownKey «when»")]
-    [InlineData("---\ntool: list_files\naction: deny\n---", "NoEvent")]
-    [InlineData("---\nevent: before_tool\naction: deny\n---", "NoTool")]
-    [InlineData("---\nevent: before_tool\ntool: erase_disk\naction: deny\n---", "UnknownTool «erase_disk»")]
-    [InlineData("---\nevent: before_tool\ntool: list_files\naction: maybe\n---", "UnknownAction «maybe»")]
+    [InlineData("event: before_tool\ntool: list_files\naction: deny", "no header between --- lines")]
+    [InlineData("---\nwhen: always\n---", "unknown key «when»")]
+    [InlineData("---\ntool: list_files\naction: deny\n---", "no event")]
+    [InlineData("---\nevent: before_tool\naction: deny\n---", "no tool")]
+    [InlineData("---\nevent: before_tool\ntool: erase_disk\naction: deny\n---", "unknown tool «erase_disk»")]
+    [InlineData("---\nevent: before_tool\ntool: list_files\naction: maybe\n---", "unknown action «maybe»")]
     public async Task AFaultyHookFileIsReportedOnceAndDoesNothing(string content, string reported)
     {
         using var app = AppHarness.SignedIn();

@@ -94,9 +94,6 @@ public sealed class Catalog(BuildBook builds, CommentBook comments)
     IReadOnlyList<StandInTool> GitHub =>
     [
         new("context", "get_me", "The signed-in user.", [], _ => new { login = "standin-user", id = 1, name = "Stand-in User" }),
-        new("issues", "list_issues", "Issues of a repository (always empty here).", [P("owner", required: true), P("repo", required: true)], _ => Array.Empty<object>()),
-        new("pull_requests", "list_pull_requests", "Pull requests of a repository (always empty here).", [P("owner", required: true), P("repo", required: true)], _ => Array.Empty<object>()),
-        new("repos", "get_file_contents", "File contents (not served by the stand-in).", [P("owner", required: true), P("repo", required: true), P("path", required: true)], _ => "The stand-in serves no files."),
         new("actions", "list_workflow_runs", "Workflow runs of a repository, optionally for one commit.",
             [P("owner", required: true), P("repo", required: true), P("head_sha", description: "Only runs for this commit"), P("branch"), P("perPage", "number"), P("page", "number")],
             a =>
