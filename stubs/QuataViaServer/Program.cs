@@ -244,8 +244,30 @@ static class Model
             return new Answer(userText.Contains("Files changed for the task:", StringComparison.Ordinal)
                 ? "APPROVE\n" : "CHANGES\n- no file was changed for the task\n", []);
 
-        // `call TOOL {json}` lines become tool calls when the request offers TOOL.
         var offered = (tools ?? []).Select(t => t?["function"]?["name"]?.GetValue<string>()).OfType<string>().ToHashSet();
+
+        // The commit request: git_commit with the listed files, its message made from them and the Jira key when named.
+        if (userText.Contains("Call the git_commit tool once with exactly these files", StringComparison.Ordinal) && offered.Contains("git_commit"))
+        {
+            var files = userText.Split('\n').SkipWhile(l => !l.StartsWith("The files of this commit", StringComparison.Ordinal)).Skip(1)
+                .TakeWhile(l => l.StartsWith("- ", StringComparison.Ordinal)).Select(l => l[2..].Replace(" (documentation)", "")).ToList();
+            var key = JiraNamed.Match(userText) is { Success: true } named ? named.Groups[1].Value + ": " : "";
+            var args = new JsonObject { ["message"] = $"{key}Update {string.Join(", ", files)}", ["files"] = new JsonArray([.. files.Select(f => JsonValue.Create(f))]) };
+            return new Answer("", [new ToolCallOut(CallId(), "git_commit", args.ToJsonString())]);
+        }
+
+        // The Jira comment request: the offered comment tool, its issue and text fields filled from the request.
+        if (CommentRequest.Match(userText) is { Success: true } comment
+            && (tools ?? []).Select(t => t?["function"]).FirstOrDefault(f => AddsComment.IsMatch(f?["name"]?.GetValue<string>() ?? "")) is { } commentTool)
+        {
+            var args = new JsonObject();
+            foreach (var name in (commentTool["parameters"]?["properties"] as JsonObject ?? []).Select(p => p.Key))
+                if (Regex.IsMatch(name, "issue|key", RegexOptions.IgnoreCase)) args[name] = comment.Groups["key"].Value;
+                else if (Regex.IsMatch(name, "body|comment|text", RegexOptions.IgnoreCase)) args[name] = comment.Groups["text"].Value;
+            return new Answer("", [new ToolCallOut(CallId(), commentTool["name"]!.GetValue<string>(), args.ToJsonString())]);
+        }
+
+        // `call TOOL {json}` lines become tool calls when the request offers TOOL.
         var out_ = new List<ToolCallOut>();
         var notOffered = new List<string>();
         foreach (var line in userText.Split('\n'))
@@ -256,7 +278,7 @@ static class Model
             if (!offered.Contains(tool)) { notOffered.Add(tool); continue; }
             var args = match.Groups["args"].Success ? match.Groups["args"].Value : "{}";
             try { args = JsonNode.Parse(args)!.ToJsonString(); } catch (JsonException) { args = new JsonObject { ["text"] = args }.ToJsonString(); }
-            out_.Add(new ToolCallOut("call_" + Guid.NewGuid().ToString("N")[..10], tool, args));
+            out_.Add(new ToolCallOut(CallId(), tool, args));
         }
         if (out_.Count > 0) return new Answer("", out_);
 
@@ -265,6 +287,12 @@ static class Model
         if (notOffered.Count > 0) reply += $"\nNot offered, so not called: {string.Join(", ", notOffered)}.";
         return new Answer(reply + "\n", []);
     }
+
+    static readonly Regex JiraNamed = new(@"names the Jira issue ([A-Z][A-Z0-9]*-\d+)", RegexOptions.Compiled);
+    static readonly Regex CommentRequest = new(@"Post a comment to the Jira issue (?<key>\S+) .*?\n---\n(?<text>.*?)\n---\n", RegexOptions.Compiled | RegexOptions.Singleline);
+    static readonly Regex AddsComment = new(@"(?i)(add|create|post)[a-z_]*comment", RegexOptions.Compiled);
+
+    static string CallId() => "call_" + Guid.NewGuid().ToString("N")[..10];
 
     /// The start of the program's compaction request, kept out of the summary lines.
     const string ConversationRequestMarker = "The conversation is getting too long for the model's window.";
