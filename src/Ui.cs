@@ -491,7 +491,7 @@ internal sealed partial class Ui
 
     public string TeamTaskMissing => T("Какую задачу дать команде? /team [поток] задача или /team @файл", "What task for the team? /team [flow] task or /team @file");
     public string TeamTaskFileMissing(string file) => T($"Нет файла задачи {file}.", $"No task file {file}.");
-    public string TeamNoCheck(string flow) => T($"Поток {flow}: команда проверки не найдена; раунды идут без неё.", $"Flow {flow}: no check command found; rounds go without it.");
+    public string TeamNoCheck(string flow) => T($"Поток {flow}: команда проверки не найдена; без неё команда не запускается.", $"Flow {flow}: no check command found; the team does not run without one.");
     public string TeamFlowTitle(TeamFlow flow) => T($"Поток {flow.Name}", $"Flow {flow.Name}") + (flow.File is { } f ? $" ({f})" : "");
     public string TeamFlowFirstRound(TeamFlow flow)
         => T("  первый раунд: ", "  first round: ") + string.Join(" → ", flow.Steps.Select(RoleName)

@@ -244,6 +244,10 @@ static class Model
             return new Answer(userText.Contains("Files changed for the task:", StringComparison.Ordinal)
                 ? "APPROVE\n" : "CHANGES\n- no file was changed for the task\n", []);
 
+        // The documentation request quotes the task, so its `call` lines are not followed a second time.
+        if (userText.StartsWith("You are the documentation role.", StringComparison.Ordinal))
+            return new Answer("No documentation written.\n", []);
+
         var offered = (tools ?? []).Select(t => t?["function"]?["name"]?.GetValue<string>()).OfType<string>().ToHashSet();
 
         // The commit request: git_commit with the listed files, its message made from them and the Jira key when named.
