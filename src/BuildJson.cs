@@ -22,9 +22,13 @@ internal static class BuildJson
         // gives null without a parse exception.
         if (t.Length == 0 || (t[0] != '{' && t[0] != '['))
             return null;
-        // Clone gives an element that does not depend on the parsed document; malformed JSON gives
-        // null.
-        try { return JsonDocument.Parse(t).RootElement.Clone(); }
+        // Clone gives an element that does not depend on the parsed document, which is then
+        // disposed; malformed JSON gives null.
+        try
+        {
+            using var document = JsonDocument.Parse(t);
+            return document.RootElement.Clone();
+        }
         catch (JsonException) { return null; }
     }
 

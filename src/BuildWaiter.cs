@@ -205,10 +205,11 @@ internal sealed class BuildWaiter(McpHub? hub, IGit git, ITerminal terminal, Ui 
                     if (run.State == BuildStatus.Paused) return Abort(new BuildWait(BuildEnd.Paused, name, [], waited, polls, null));
                     if (run.State == BuildStatus.Red) {
                         IReadOnlyList<BuildStepFailure> failures;
-                        // The filter leaves out cancellation, so a cancelled token still ends the
-                        // wait with an exception.
+                        // The filter leaves out the caller's cancellation, so a cancelled token still
+                        // ends the wait with an exception.
                         try { failures = await source.FailuresAsync(run, ct); }
-                        catch (Exception e) when (e is BuildSourceException or BuildRefusedException or HttpRequestException or IOException) {
+                        catch (Exception e) when (e is BuildSourceException or BuildRefusedException or HttpRequestException or IOException ||
+                                                  (e is OperationCanceledException && !ct.IsCancellationRequested)) {
                             // The red verdict already arrived: the waiter tells the tester so instead of dying over the tails.
                             failures = [];
                             terminal.WriteLine(ui.BuildLogUnread(Ui.OneLine(e.Message, 200)));

@@ -173,8 +173,8 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
             // Example: before {a.cs:1} and after {a.cs:1, docs/x.md:2} give ["docs/x.md"].
             var written = Since(before, after);
             // DocsFolder.Contains decides what lies inside the folder the role was told to keep
-            // to.
-            var outside = written.Where(file => !DocsFolder.Contains(Git.DocsFolder, file)).ToList();
+            // to; a developer-only file is left out below rather than counted here.
+            var outside = written.Where(file => !DocsFolder.Contains(Git.DocsFolder, file) && !IsDeveloperOnly(file)).ToList();
             if (outside.Count > 0)
             {
                 // The role works only there; anything it wrote outside stops the

@@ -15,7 +15,10 @@ using System.Text.Json;
 
 namespace RalroRa.QuataVia;
 
-/// <summary>The result of one git invocation: the exit code and everything it printed.</summary>
+/// <summary>
+/// The result of one git invocation: the exit code and what it printed — standard output alone when it
+/// succeeded, so a warning on stderr is never read as data, and both streams when it failed.
+/// </summary>
 internal sealed record GitRun(int ExitCode, string Output)
 {
     /// <summary>
@@ -67,12 +70,13 @@ internal sealed class ProcessGit : IGit
         info.Environment["GIT_EDITOR"] = "true";
 
         using var process = new Process { StartInfo = info };
-        // Stdout and stderr lines go into this one builder in arrival order; the handlers run on
-        // other threads, so every access takes gate.
+        // Stdout and stderr lines go into this one builder in arrival order, and stdout lines into
+        // data as well; the handlers run on other threads, so every access takes gate.
         var output = new StringBuilder();
+        var data = new StringBuilder();
         var gate = new object();
-        process.OutputDataReceived += (_, e) => Append(e.Data);
-        process.ErrorDataReceived += (_, e) => Append(e.Data);
+        process.OutputDataReceived += (_, e) => Append(e.Data, data);
+        process.ErrorDataReceived += (_, e) => Append(e.Data, null);
         try
         {
             process.Start();
@@ -117,12 +121,12 @@ internal sealed class ProcessGit : IGit
         lock (gate)
         {
             // Read under the same lock as Append so every appended line is seen.
-            return new GitRun(process.ExitCode, output.ToString());
+            return new GitRun(process.ExitCode, (process.ExitCode == 0 ? data : output).ToString());
         }
 
         // A null line marks the end of a stream and is skipped; each line gets '\n', so non-empty
         // output always ends with one.
-        void Append(string? line)
+        void Append(string? line, StringBuilder? also)
         {
             if (line is null)
             {
@@ -131,6 +135,7 @@ internal sealed class ProcessGit : IGit
             lock (gate)
             {
                 output.Append(line).Append('\n');
+                also?.Append(line).Append('\n');
             }
         }
     }

@@ -283,7 +283,10 @@ internal sealed partial class McpHub
         try
         {
             var connection = await connect(server.Name, new Uri(server.Url), server.HeadersFor(expanded), auth, ceiling.Token);
-            var listed = await connection.ListToolsAsync(ceiling.Token);
+            IReadOnlyList<McpToolInfo> listed;
+            // A connection whose listing fails is closed here, as nothing else keeps it.
+            try { listed = await connection.ListToolsAsync(ceiling.Token); }
+            catch { await connection.DisposeAsync(); throw; }
             Attach(server, connection, listed, auth is not null);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)

@@ -86,13 +86,13 @@ sealed class McpLogin
             if (cause.Message.Contains("does not support dynamic client registration", StringComparison.OrdinalIgnoreCase)) return McpFailure.NoRegistration;
             if (cause is AggregateException aggregate)
             {
-                // Each inner exception is classified recursively and the first non-None reason is
-                // returned. An empty aggregate falls through, and the walk continues with the
-                // aggregate's own InnerException.
+                // Each inner exception is classified recursively and the first recognised reason
+                // (neither None nor Other) is returned. An empty aggregate falls through, and the
+                // walk continues with the aggregate's own InnerException.
                 var reasons = aggregate.InnerExceptions?.Select(Classify).ToArray();
                 if (reasons is { Length: > 0 })
                 {
-                    var best = reasons.FirstOrDefault(f => f != McpFailure.None);
+                    var best = reasons.FirstOrDefault(f => f is not (McpFailure.None or McpFailure.Other));
                     if (best != McpFailure.None) return best;
                 }
             }
@@ -175,6 +175,13 @@ sealed class McpLogin
             // Classify picks the advice shown, and the exception message is squeezed to one
             // bounded line before printing.
             terminal.WriteLine(terminal.Style.Refusal(ui.McpLoginFailed(name, Classify(ex), Ui.OneLine(ex.Message, 300))));
+        }
+        catch (OperationCanceledException) when (connection is not null)
+        {
+            // The caller cancelled after the connection was made: it is closed before the
+            // cancellation goes on.
+            await connection.DisposeAsync();
+            throw;
         }
         // Only failure paths get here; on success the open connection goes to the caller, who then
         // owns it.

@@ -722,6 +722,11 @@ internal sealed class ProjectCommandTool
         // the null that ends each stream is ignored by Add.
         process.OutputDataReceived += (_, e) => output.Add(e.Data);
         process.ErrorDataReceived += (_, e) => output.Add(e.Data);
+        // Only the shell's exit is awaited: WaitForExitAsync would also wait for the end of output,
+        // which a background process it left behind can hold open until the limit.
+        var exited = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        process.EnableRaisingEvents = true;
+        process.Exited += (_, _) => exited.TrySetResult();
 
         try
         {
@@ -751,7 +756,7 @@ internal sealed class ProjectCommandTool
         deadline.CancelAfter(TimeSpan.FromSeconds(timeout));
         try
         {
-            await process.WaitForExitAsync(deadline.Token);
+            await exited.Task.WaitAsync(deadline.Token);
         }
         catch (OperationCanceledException)
         {

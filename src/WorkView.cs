@@ -703,6 +703,8 @@ internal sealed class WorkView : ITerminal, IDisposable
             _typed.Clear();
             _together.Clear();
             _deferred.Clear();
+            _current = null;
+            _queued.Clear();
             HideLive();
             _inTask = false;
             _timer?.Dispose();

@@ -39,6 +39,15 @@ public class ChatTests
     }
 
     [Fact]
+    public async Task ACommandEndsWithItsShellThoughABackgroundProcessKeepsItsOutputOpen()
+    {
+        using var app = AppHarness.SignedIn();
+        app.Server.Model = CallsOnce("run_command", new { command = "sleep 9 & echo started", timeout_seconds = 5 });
+        await app.RunAsync(["start it", "y", "/exit"]);
+        Assert.DoesNotContain("did not finish", FakeServer.LastToolResult(app.Server.Chats[^1]));
+    }
+
+    [Fact]
     public async Task WritesToTheProjectRulesAreRefusedWithoutAsking()
     {
         using var app = AppHarness.SignedIn();

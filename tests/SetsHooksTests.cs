@@ -15,14 +15,21 @@ public class SetsHooksTests
     {
         public byte[]? Archive;
         public int Downloads;
+        public bool Drops;
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
             Downloads++;
-            return Task.FromResult(Archive is null
-                ? new HttpResponseMessage(HttpStatusCode.NotFound)
+            return Task.FromResult(Drops ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(new Dropping()) }
+                : Archive is null ? new HttpResponseMessage(HttpStatusCode.NotFound)
                 : new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(Archive) });
         }
+    }
+
+    /// <summary>A body whose connection drops while it is read.</summary>
+    private sealed class Dropping : MemoryStream
+    {
+        public override ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken ct) => throw new IOException("connection reset");
     }
 
     /// <summary>A gzipped tar laid out as the published catalog: one top folder, then sets/NAME/...</summary>
@@ -188,6 +195,10 @@ public class SetsHooksTests
         var sets = new ProjectSets(app.Root, catalog, TimeProvider.System);
         var failed = await sets.InstallAsync("demo", CancellationToken.None);
         Assert.Equal((SetOutcome.CatalogUnavailable, "HTTP 404"), (failed.Outcome, failed.Detail));
+        catalog.Drops = true;
+        var dropped = await sets.InstallAsync("demo", CancellationToken.None);
+        Assert.Equal((SetOutcome.CatalogUnavailable, "connection reset"), (dropped.Outcome, dropped.Detail));
+        catalog.Drops = false;
 
         catalog.Archive = ArchiveOf(Demo);
         var missing = await sets.InstallAsync("other", CancellationToken.None);
