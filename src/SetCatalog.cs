@@ -95,17 +95,14 @@ internal static partial class SetCatalog
         // Declared outside the try so that Read runs after the client and response are disposed,
         // and so that anything Read throws is not turned into a network failure.
         byte[] archive;
-        // A network error is reported by its HttpRequestError name, or a dropped body by its message.
-        // A cancellation while the caller's token is not cancelled is the Ceiling firing, reported
-        // as "timeout". A cancellation by the caller propagates.
+        // A network error is reported by its HttpRequestError name, a dropped body by its own or its
+        // message. A TaskCanceledException while the caller's token is not cancelled is the client
+        // Timeout firing, reported as "timeout". A cancellation by the caller propagates.
         try
         {
             // disposeHandler false leaves the caller's handler usable after this client is
-            // disposed; exceeding Ceiling surfaces as the cancellation caught below.
+            // disposed; exceeding Ceiling surfaces as the TaskCanceledException caught below.
             using var http = new HttpClient(network, disposeHandler: false) { Timeout = Ceiling };
-            // The client's Timeout ends once the headers arrive, so the same ceiling bounds the body.
-            using var ceiling = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            ceiling.CancelAfter(Ceiling);
             // ResponseHeadersRead returns once headers arrive, so the body is pulled only by
             // ReadBoundedAsync under its cap.
             using var response = await http.GetAsync(Archive, HttpCompletionOption.ResponseHeadersRead, ct);
@@ -113,13 +110,13 @@ internal static partial class SetCatalog
             if (!response.IsSuccessStatusCode)
                 return CatalogContent.Failed("HTTP " + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture));
             // A null result means the body crossed MaxArchiveBytes while being read.
-            if (await ReadBoundedAsync(response.Content, ceiling.Token) is not { } bytes)
+            if (await ReadBoundedAsync(response.Content, ct) is not { } bytes)
                 return CatalogContent.Failed("archive too large");
             archive = bytes;
         }
         catch (HttpRequestException ex) { return CatalogContent.Failed(ex.HttpRequestError.ToString()); }
         catch (IOException ex) { return CatalogContent.Failed((ex as HttpIOException)?.HttpRequestError.ToString() ?? ex.Message); }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { return CatalogContent.Failed("timeout"); }
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested) { return CatalogContent.Failed("timeout"); }
 
         return Read(archive);
     }
