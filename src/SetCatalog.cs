@@ -95,9 +95,10 @@ internal static partial class SetCatalog
         // Declared outside the try so that Read runs after the client and response are disposed,
         // and so that anything Read throws is not turned into a network failure.
         byte[] archive;
-        // A network error is reported by its HttpRequestError name, a dropped body by its own or its
-        // message. A TaskCanceledException while the caller's token is not cancelled is the client
-        // Timeout firing, reported as "timeout". A cancellation by the caller propagates.
+        // A network error is reported by its HttpRequestError name, and so is a dropped body (or by
+        // its message when it carries none). A TaskCanceledException while the caller's token is not
+        // cancelled is the client Timeout firing, reported as "timeout". A cancellation by the caller
+        // propagates.
         try
         {
             // disposeHandler false leaves the caller's handler usable after this client is

@@ -109,29 +109,16 @@ public class TeamCommitTests
         Assert.Empty(app.Server.Chats);
     }
 
-    [Fact]
-    public async Task CommitReadsTheChangedFilesPastAWarningOfGit()
-    {
-        using var app = AppHarness.SignedIn();
-        app.Store.SaveAutoMode(true);
-        app.Write(".gitattributes", "!*.txt text\n");
-        app.Write("app.txt", "a receive b\n");
-        Repo(app);
-        app.Write("app.txt", "a recieve b\n");
-        app.Server.Model = request => FakeServer.LastToolResult(request) is null && FakeServer.LastUserText(request).Contains("Call the git_commit tool")
-            ? [FakeServer.Call("git_commit", new { message = "Fix", files = new[] { "app.txt" } })]
-            : [FakeServer.Text("done")];
-        await app.RunAsync(["/commit", "n", "/exit"]);
-        Assert.Equal("Fix\n", Git(app.Root, "log", "-1", "--format=%s"));
-    }
-
     [Theory]
-    [InlineData("a recieve b\n", "docs/x.md", "A trivial change: no documentation needed.", true)]
-    [InlineData("a completely new text\n", "README.md", "The documentation role wrote outside docs: README.md", false)]
-    public async Task CommitSkipsDocsForATypoAndStopsWhenDocsWriteOutsideTheirFolder(string change, string docsPath, string expected, bool committed)
+    [InlineData("a recieve b\n", "docs/x.md", "A trivial change: no documentation needed.", true, null)]
+    [InlineData("a recieve b\n", "docs/x.md", "A trivial change: no documentation needed.", true, "!*.txt text\n")]
+    [InlineData("a completely new text\n", "README.md", "The documentation role wrote outside docs: README.md", false, null)]
+    public async Task CommitSkipsDocsForATypoAndStopsWhenDocsWriteOutsideTheirFolder(string change, string docsPath, string expected, bool committed, string? attributes)
     {
         using var app = AppHarness.SignedIn();
         app.Store.SaveAutoMode(true);
+        // A `!` pattern makes git status warn on stderr, which must not be read as a changed file.
+        if (attributes is not null) app.Write(".gitattributes", attributes);
         app.Write("app.txt", "a receive b\n");
         Repo(app);
         app.Write("app.txt", change);
