@@ -43,21 +43,23 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
     /// These hold the project root, the handler used for catalog downloads and the clock that
     /// stamps manifests.
     /// </summary>
-    private readonly string aaj = root;
-    private readonly HttpMessageHandler aak = network;
-    private readonly TimeProvider aal = clock;
+    private readonly string root = root;
+    private readonly HttpMessageHandler network = network;
+    private readonly TimeProvider clock = clock;
 
     /// <summary>Every set installed in this project, whether it is intact or picked apart.</summary>
     public static IReadOnlyList<InstalledSet> Installed(string root)
     {
-        string pp = Path.Combine(root, Directory);
+        string setsDirectory = Path.Combine(root, Directory);
         // A project with no sets directory has no sets.
-        if (!System.IO.Directory.Exists(pp))
-        {   return [];   }
+        if (!System.IO.Directory.Exists(setsDirectory))
+        {
+            return [];
+        }
         // Folders without set.json, or whose name fails IsSafeName, are skipped, and ordinal
         // ordering keeps the list stable; a manifest that cannot be read still lists, with
         // Manifest null.
-        return System.IO.Directory.EnumerateDirectories(pp)
+        return System.IO.Directory.EnumerateDirectories(setsDirectory)
             .Order(StringComparer.Ordinal)
             .Where(d =>
                 SetCatalog.IsSafeName(Path.GetFileName(d))
@@ -100,9 +102,11 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
         // slashes.
         InstalledSet? set = Active(root).FirstOrDefault(s =>
             string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
-        string? pp = set is null ? null : Path.Combine(set.Folder, "quatavia.md");
-        if (pp is null || !File.Exists(pp))
-        {   return null;   }
+        string? path = set is null ? null : Path.Combine(set.Folder, "quatavia.md");
+        if (path is null || !File.Exists(path))
+        {
+            return null;
+        }
         return $"{Directory}/{set!.Name}/quatavia.md";
     }
 
@@ -114,32 +118,42 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
     {
         InstalledSet? set = Active(root).FirstOrDefault(s =>
             string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
-        string? pp = set is null ? null : Path.Combine(set.Folder, "SET.md");
-        if (pp is null || !File.Exists(pp))
-        {   return [];   }
-        return SetCatalog.AfterInstallOf(File.ReadAllText(pp));
+        string? path = set is null ? null : Path.Combine(set.Folder, "SET.md");
+        if (path is null || !File.Exists(path))
+        {
+            return [];
+        }
+        return SetCatalog.AfterInstallOf(File.ReadAllText(path));
     }
 
     /// <summary>What the project can install — one download of the catalog.</summary>
     public Task<CatalogContent> CatalogAsync(CancellationToken ct)
-    {   return SetCatalog.DownloadAsync(aak, ct);   }
+    {
+        return SetCatalog.DownloadAsync(network, ct);
+    }
 
     /// <summary>One set, put in — its package's files, turned into that set and nothing of another.</summary>
     public async Task<SetChange> InstallAsync(string name, CancellationToken ct)
     {
         // Uses Installed rather than Active, so a set whose manifest is unreadable still blocks a
         // reinstall over its folder.
-        InstalledSet? installed = Installed(aaj)
+        InstalledSet? installed = Installed(root)
             .FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
         if (installed is not null)
-        {   return new SetChange(name, SetOutcome.AlreadyInstalled);   }
+        {
+            return new SetChange(name, SetOutcome.AlreadyInstalled);
+        }
         // The catalog is downloaded only after the local check, so asking for an already installed
         // set makes no network call.
         CatalogContent catalog = await CatalogAsync(ct).ConfigureAwait(false);
         if (catalog.Failure is not null)
-        {   return new SetChange(name, SetOutcome.CatalogUnavailable, default, catalog.Failure);   }
+        {
+            return new SetChange(name, SetOutcome.CatalogUnavailable, default, catalog.Failure);
+        }
         if (!catalog.Sets.TryGetValue(name, out CatalogSet? set))
-        {   return new SetChange(name, SetOutcome.NotInCatalog, default, string.Join(", ", catalog.Sets.Keys.Order(StringComparer.Ordinal)));   }
+        {
+            return new SetChange(name, SetOutcome.NotInCatalog, default, string.Join(", ", catalog.Sets.Keys.Order(StringComparer.Ordinal)));
+        }
         // With no old manifest, Apply treats every path as new: each file is either written or
         // reported as stranded when something already sits at that path.
         SetChange change = Apply(set, null, catalog.Version);
@@ -155,19 +169,26 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
     {
         // A null name picks every active set; a named set that is missing or has an unreadable
         // manifest gives NotInstalled.
-        List<InstalledSet> picked = Active(aaj)
+        List<InstalledSet> picked = Active(root)
             .Where(s => name is null || string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase))
             .ToList();
         if (picked.Count == 0)
-        {   return name is null ? [] : [new SetChange(name, SetOutcome.NotInstalled)];   }
+        {
+            return name is null ? [] : [new SetChange(name, SetOutcome.NotInstalled)];
+        }
         CatalogContent catalog = await CatalogAsync(ct).ConfigureAwait(false);
         if (catalog.Failure is not null)
-        {   return [new SetChange(name ?? string.Empty, SetOutcome.CatalogUnavailable, default, catalog.Failure)];   }
+        {
+            return [new SetChange(name ?? string.Empty, SetOutcome.CatalogUnavailable, default, catalog.Failure)];
+        }
         List<SetChange> done = [];
         foreach (InstalledSet installed in picked)
         {
             if (!catalog.Sets.TryGetValue(installed.Name, out CatalogSet? set))
-            {   done.Add(new SetChange(installed.Name, SetOutcome.NotInCatalog, default, string.Join(", ", catalog.Sets.Keys.Order(StringComparer.Ordinal))));   continue;   }
+            {
+                done.Add(new SetChange(installed.Name, SetOutcome.NotInCatalog, default, string.Join(", ", catalog.Sets.Keys.Order(StringComparer.Ordinal))));
+                continue;
+            }
             // The name is replaced with the installed folder's name, so a case difference between
             // catalog key and folder still writes into the existing folder.
             SetChange change = Apply(set with { Name = installed.Name }, installed.Manifest, catalog.Version);
@@ -182,13 +203,17 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
     /// <summary>Takes a set's files back out — everything it gave, none of what someone added to it.</summary>
     public SetChange Remove(string name)
     {
-        InstalledSet? installed = Installed(aaj).FirstOrDefault(s =>
+        InstalledSet? installed = Installed(root).FirstOrDefault(s =>
             string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase));
         if (installed is null)
-        {   return new SetChange(name, SetOutcome.NotInstalled);   }
+        {
+            return new SetChange(name, SetOutcome.NotInstalled);
+        }
         // Passing the folder as both arguments checks that it sits directly in the sets directory.
         if (!Contained(installed.Folder, installed.Folder))
-        {   return new SetChange(installed.Name, SetOutcome.Unsafe);   }
+        {
+            return new SetChange(installed.Name, SetOutcome.Unsafe);
+        }
         List<string> removed = [], edited = [];
         // An unreadable manifest gives an empty list here, so only set.json and empty folders are
         // removed.
@@ -199,9 +224,14 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
             // Only files still matching their recorded hash are deleted; changed files stay and
             // are reported, and files already gone are neither.
             if (now == f.Value)
-            {   DeleteInside(installed.Folder, p); removed.Add(f.Key);   }
+            {
+                DeleteInside(installed.Folder, p);
+                removed.Add(f.Key);
+            }
             else if (now is not null)
-            {   edited.Add(f.Key);   }
+            {
+                edited.Add(f.Key);
+            }
         }
         // The manifest is deleted regardless, so the set stops being listed even when edited files
         // remain in its folder.
@@ -221,9 +251,11 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
     {
         // Rejected as Unsafe before any write when the folder does not resolve to a direct child
         // of the sets directory.
-        string pp = Path.Combine(aaj, Directory, incoming.Name);
-        if (!Contained(pp, pp))
-        {   return new SetChange(incoming.Name, SetOutcome.Unsafe);   }
+        string folder = Path.Combine(root, Directory, incoming.Name);
+        if (!Contained(folder, folder))
+        {
+            return new SetChange(incoming.Name, SetOutcome.Unsafe);
+        }
         // kept becomes the new manifest: each entry is the hash that the next update should treat
         // as untouched.
         Dictionary<string, string> was = old?.Files ?? new Dictionary<string, string>(StringComparer.Ordinal);
@@ -231,7 +263,7 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
         List<string> added = [], updated = [], deleted = [], edited = [], stranded = [];
         foreach ((string file, byte[] bytes) in incoming.Files.OrderBy(f => f.Key, StringComparer.Ordinal))
         {
-            string p = Path.Combine(pp, file);
+            string p = Path.Combine(folder, file);
             string pkg = Hash(bytes), mine = HashOf(p);
             if (was.TryGetValue(file, out string? prev))
             {
@@ -239,39 +271,57 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
                 // it reads as edited again next time. A deleted file hashes to null and lands here
                 // too, so it is not restored.
                 if (mine != prev)              // 3: edited since; left alone
-                {   edited.Add(file); kept[file] = prev;   }
+                {
+                    edited.Add(file);
+                    kept[file] = prev;
+                }
                 else                           // 1 / 2: untouched since
                 {
                     // Recorded A, disk A, package B: the file is overwritten and B recorded. If
                     // the package is still A, nothing is written and A is kept.
                     if (mine != pkg)           // 1: the package catches up
-                    {   WriteInside(pp, p, bytes); updated.Add(file);   }
+                    {
+                        WriteInside(folder, p, bytes);
+                        updated.Add(file);
+                    }
                     kept[file] = pkg;
                 }
             }
             else if (mine is not null)         // 4: a new path, already holding someone's file
-            {   stranded.Add(file);   }
+            {
+                stranded.Add(file);
+            }
             else                               // 5: brand new
-            {   WriteInside(pp, p, bytes); added.Add(file); kept[file] = pkg;   }
+            {
+                WriteInside(folder, p, bytes);
+                added.Add(file);
+                kept[file] = pkg;
+            }
         }
         // 6: the set dropped it, and the project never touched it; 7: it did.
         foreach (KeyValuePair<string, string> f in was.Where(f => !incoming.Files.ContainsKey(f.Key)).OrderBy(f => f.Key, StringComparer.Ordinal))
         {
-            string p = Path.Combine(pp, f.Key);
+            string p = Path.Combine(folder, f.Key);
             string? mine = HashOf(p);
             if (mine == f.Value)
-            {   DeleteInside(pp, p); deleted.Add(f.Key);   }
+            {
+                DeleteInside(folder, p);
+                deleted.Add(f.Key);
+            }
             else if (mine is not null)
-            {   edited.Add(f.Key); kept[f.Key] = f.Value;   }
+            {
+                edited.Add(f.Key);
+                kept[f.Key] = f.Value;
+            }
         }
         // Runs before the manifest write; if pruning removed the set folder, WriteInside creates
         // it again.
-        PruneEmpty(pp, pp);
-        DateTimeOffset now = aal.GetUtcNow();
+        PruneEmpty(folder, folder);
+        DateTimeOffset now = clock.GetUtcNow();
         // The first install time carries over from the old manifest, while the last update time is
         // now.
         SetManifest manifest = new(version, old?.InstalledAtUtc ?? now, now, kept);
-        WriteInside(pp, Path.Combine(pp, ManifestFile), JsonSerializer.SerializeToUtf8Bytes(manifest, ManifestJson));
+        WriteInside(folder, Path.Combine(folder, ManifestFile), JsonSerializer.SerializeToUtf8Bytes(manifest, ManifestJson));
         return new SetChange(incoming.Name, SetOutcome.Installed, version,
             Added: added, Replaced: updated, Deleted: deleted, KeptEdited: edited, KeptOwn: stranded);
     }
@@ -282,7 +332,9 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
         // Thrown rather than returned because Apply already checked the folder itself; this guards
         // a file path that escapes it.
         if (!Contained(folder, path))
-        {   throw new IOException($"Set file outside its folder: {path}");   }
+        {
+            throw new IOException($"Set file outside its folder: {path}");
+        }
         // Creates any subfolders the file path needs.
         System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, bytes);
@@ -292,7 +344,9 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
     {
         // Outside paths and missing files are ignored without error.
         if (Contained(folder, path) && File.Exists(path))
-        {   File.Delete(path);   }
+        {
+            File.Delete(path);
+        }
     }
 
     /// <summary>Folders only ever came out of a set; empty ones are not something a set left.</summary>
@@ -300,22 +354,28 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
     {
         // Linked directories are neither descended into nor deleted.
         if (!System.IO.Directory.Exists(directory) || new DirectoryInfo(directory).LinkTarget is not null)
-        {   return;   }
+        {
+            return;
+        }
         // Children go first, so a chain of empty folders collapses bottom-up; ToList fixes the
         // list before deletions change the directory.
         foreach (string child in System.IO.Directory.EnumerateDirectories(directory).ToList())
-        {   PruneEmpty(folder, child);   }
+        {
+            PruneEmpty(folder, child);
+        }
         // The set folder itself is removed as well when it ends up empty.
         if (Contained(folder, directory) && !System.IO.Directory.EnumerateFileSystemEntries(directory).Any())
-        {   System.IO.Directory.Delete(directory);   }
+        {
+            System.IO.Directory.Delete(directory);
+        }
     }
 
     private bool Contained(string folder, string path)
     {
         // The root, the folder and the path are all resolved through ProjectBoundary.RealPath
         // before comparing, and the parent comparison is ordinal.
-        string pp = ProjectBoundary.RealPath(Path.GetFullPath(aaj));
-        string sets = Path.Combine(pp, ".quatavia", "sets");
+        string realRoot = ProjectBoundary.RealPath(Path.GetFullPath(root));
+        string sets = Path.Combine(realRoot, ".quatavia", "sets");
         string target = ProjectBoundary.RealPath(Path.GetFullPath(folder));
         return string.Equals(Path.GetDirectoryName(target), sets, StringComparison.Ordinal)
             && ProjectBoundary.IsUnder(ProjectBoundary.RealPath(Path.GetFullPath(path)), target);
@@ -332,7 +392,9 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
             return m is null || m.Version is null || m.Files is null ? null : m;
         }
         catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
-        {   return null;   }
+        {
+            return null;
+        }
     }
 
     /// <summary>
@@ -340,7 +402,9 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
     /// plain strings.
     /// </summary>
     private static string Hash(byte[] bytes)
-    {   return Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(bytes));   }
+    {
+        return Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(bytes));
+    }
 
     /// <returns>The file's hash, or null when it does not exist.</returns>
     private static string? HashOf(string path)
@@ -348,8 +412,12 @@ internal sealed class ProjectSets(string root, HttpMessageHandler network, TimeP
         // A read failure returns a non-null value that is not a hash, so the file is treated as
         // present but changed rather than as missing.
         try
-        {   return File.Exists(path) ? Hash(File.ReadAllBytes(path)) : null;   }
+        {
+            return File.Exists(path) ? Hash(File.ReadAllBytes(path)) : null;
+        }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        {   return string.Empty;   }
+        {
+            return string.Empty;
+        }
     }
 }
