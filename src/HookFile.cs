@@ -4,7 +4,7 @@
  * Parse reads the fenced header into canonical keys, then checks event, action, tool and path in
  * that order and stops at the first fault. LoadWithShadowed reads the project's own folder before
  * the sets, so the rule loaded first keeps a name and later rules of that name are set aside as
- * shadowed. PathMatches turns a path blob into an anchored regular expression.
+ * shadowed. PathMatches turns a path glob into an anchored regular expression.
  */
 namespace RalroRa.QuataVia;
 
@@ -167,18 +167,18 @@ internal static class HookFile
         }
     }
 
-    /// <summary>Whether an instrument path falls under the blob of paths of the hook.</summary>
+    /// <summary>Whether an instrument path falls under the glob of paths of the hook.</summary>
     /// <remarks>
-    /// The blob is relative to the project, as paths are told the agent; <c>*</c> in it -- anything up to the boundary of an element of the path, <c>**</c> -- any number of elements, and a blob that ends in <c>/</c> grasps the whole content of that folder.
+    /// The glob is relative to the project, as paths are told the agent; <c>*</c> in it -- anything up to the boundary of an element of the path, <c>**</c> -- any number of elements, and a glob that ends in <c>/</c> grasps the whole content of that folder.
     /// Matching is case-sensitive on Linux and case-insensitive elsewhere.
     /// </remarks>
     public static bool PathMatches(string pattern, string relative)
     {
-        string blob = pattern.Trim().Replace('\\', '/');
-        while (blob.StartsWith("./", StringComparison.Ordinal)) blob = blob[2..];
-        if (blob.EndsWith('/')) blob += "**";
+        string glob = pattern.Trim().Replace('\\', '/');
+        while (glob.StartsWith("./", StringComparison.Ordinal)) glob = glob[2..];
+        if (glob.EndsWith('/')) glob += "**";
 
-        string regex = "^" + System.Text.RegularExpressions.Regex.Escape(blob)
+        string regex = "^" + System.Text.RegularExpressions.Regex.Escape(glob)
             .Replace(@"\*\*/", "(?:.*/)?", StringComparison.Ordinal)
             .Replace(@"\*\*", ".*", StringComparison.Ordinal)
             .Replace(@"\*", "[^/]*", StringComparison.Ordinal)

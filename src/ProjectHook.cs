@@ -8,7 +8,7 @@ namespace RalroRa.QuataVia;
 /// <param name="Name">The name of the file without <c>.md</c>; it also names a deed in the dossier and in a line to the developer.</param>
 /// <param name="Event">What of the agent's deeds follows the rule.</param>
 /// <param name="Tool">The instrument it is provided for, or <c>*</c>; default is <c>write_file</c>.</param>
-/// <param name="Path">The blob of paths relative to the project, or <c>null</c> -- any.</param>
+/// <param name="Path">The glob of paths relative to the project, or <c>null</c> -- any.</param>
 /// <param name="Action">What the rule does to this deed.</param>
 /// <param name="Message">A line to the developer and the dossier; a deed stands without it.</param>
 internal sealed record ProjectHook(string Name, HookEvent Event, string Tool, string? Path, HookAction Action, string Message)

@@ -136,7 +136,7 @@ internal sealed class ProjectHooks(ProjectBoundary boundary, ITerminal terminal,
     }
 
     /// <summary>
-    /// Both forms the boundary produces are offered, and a rule matches if its blob fits either
+    /// Both forms the boundary produces are offered, and a rule matches if its glob fits either
     /// one.
     /// </summary>
     private IReadOnlyList<string> PathsOf(string fullPath) => [boundary.Relative(fullPath), boundary.RealRelative(fullPath)];

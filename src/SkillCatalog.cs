@@ -37,11 +37,10 @@ internal static class SkillCatalog
 
         if (personalSkills is not null)
         {
-            var info = personalSkills;
             // A personal directory that resolves to the project's own skills directory is skipped
             // so its skills are not read twice; the paths are compared case-sensitively.
-            if (string.Equals(Path.GetFullPath(info), Path.GetFullPath(directory), StringComparison.Ordinal) == false)
-                Read(info, SkillLevel.Personal, raw);
+            if (string.Equals(Path.GetFullPath(personalSkills), Path.GetFullPath(directory), StringComparison.Ordinal) == false)
+                Read(personalSkills, SkillLevel.Personal, raw);
         }
 
         foreach (var set in ProjectSets.Active(root))
