@@ -7,7 +7,7 @@ Console.InputEncoding = Encoding.UTF8;
 var app = new App(new AppEnvironment(
     new ConsoleTerminal(),
     new System.Net.Http.SocketsHttpHandler(),
-    System.Environment.GetEnvironmentVariable("QUATAVIA_SERVER"),
+    System.Environment.GetEnvironmentVariable(ServerAddress.Variable),
     new CredentialStore(CredentialStore.DefaultDirectory),
     System.IO.Directory.GetCurrentDirectory(),
     LoopbackCallbackListener.Start,

@@ -143,12 +143,12 @@ internal sealed class QuataViaServerClient
                                     foreach (var tc in tcs.EnumerateArray())
                                     {
                                         var index = tc.TryGetProperty("index", out var i) && i.TryGetInt32(out var n) ? n : calls.Count;
-                                        var call = calls.TryGetValue(index, out var known) ? known : ("", "", new StringBuilder());
-                                        if (tc.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String) call.Item1 = id.GetString()!;
+                                        var call = calls.TryGetValue(index, out var known) ? known : (Id: "", Name: "", Args: new StringBuilder());
+                                        if (tc.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String) call.Id = id.GetString()!;
                                         if (tc.TryGetProperty("function", out var f) && f.ValueKind == JsonValueKind.Object)
                                         {
-                                            if (f.TryGetProperty("name", out var nm) && nm.ValueKind == JsonValueKind.String) call.Item2 += nm.GetString();
-                                            if (f.TryGetProperty("arguments", out var a) && a.ValueKind == JsonValueKind.String) call.Item3.Append(a.GetString());
+                                            if (f.TryGetProperty("name", out var nm) && nm.ValueKind == JsonValueKind.String) call.Name += nm.GetString();
+                                            if (f.TryGetProperty("arguments", out var a) && a.ValueKind == JsonValueKind.String) call.Args.Append(a.GetString());
                                         }
                                         calls[index] = call;
                                     }
