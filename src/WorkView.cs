@@ -332,7 +332,7 @@ internal sealed class WorkView : ITerminal, IDisposable
             EnsureLineStart();
             // The summary is green when the task finished and drawn in the refusal style when it
             // stopped.
-            Emit((done ? Style.Paint("32", summary) : Style.Refusal(summary)) + "\n");
+            Emit((done ? Style.Paint(TerminalStyle.DoneCode, summary) : Style.Refusal(summary)) + "\n");
 
             foreach (var note in _notes)
                 Emit(note + "\n");
@@ -644,7 +644,7 @@ internal sealed class WorkView : ITerminal, IDisposable
             HideLive();
             EnsureLineStart();
             var line = _ui.TeamStageLine(round, of, role, step);
-            Emit(Style.Paint("32", line) + "\n");
+            Emit(Style.Paint(TerminalStyle.DoneCode, line) + "\n");
             if (_inTask)
                 _log?.Line(line);
             ShowLive();
@@ -663,7 +663,7 @@ internal sealed class WorkView : ITerminal, IDisposable
             CloseText();
             HideLive();
             EnsureLineStart();
-            Emit(Style.Paint("32", line) + "\n");
+            Emit(Style.Paint(TerminalStyle.DoneCode, line) + "\n");
             if (_inTask)
                 _log?.Line(line);
             ShowLive();
@@ -1087,7 +1087,7 @@ internal sealed class WorkView : ITerminal, IDisposable
         _pendingIndent = false;
     }
 
-    private string TextMark() => Style.Paint("32", "●") + " ";
+    private string TextMark() => Style.Paint(TerminalStyle.DoneCode, "●") + " ";
 
     private void Refresh()
     {
@@ -1241,10 +1241,10 @@ internal sealed class WorkView : ITerminal, IDisposable
         // queued and red for anything else.
         string color = state switch
         {
-            StepState.Done => "32",
-            StepState.Running => "38;5;216",
-            StepState.Queued => "90",
-            _ => "31",
+            StepState.Done => TerminalStyle.DoneCode,
+            StepState.Running => TerminalStyle.AccentCode,
+            StepState.Queued => TerminalStyle.QueuedCode,
+            _ => TerminalStyle.RefusalCode,
         };
         return Style.Paint(color, "●") + " " + Style.Bold(step.Action) +
                Style.Dim("(" + name + ")");
