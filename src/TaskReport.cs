@@ -49,8 +49,7 @@ internal static class TaskReport
         // Written files come before changed ones; with neither, a single no-files line stands in.
         lines.AddRange(paths.Count + changed_paths.Count == 0
             ? [ui.ReportNoFiles]
-            : (IEnumerable<string>)
-                [.. paths.Select(ui.ReportFileWritten), .. changed_paths.Select(ui.ReportFileChanged)]);
+            : [.. paths.Select(ui.ReportFileWritten), .. changed_paths.Select(ui.ReportFileChanged)]);
 
         // The commands, with their exit codes, so a person can check them.
         var commands = steps.Where(s => s.Tool == "run_command").ToList();
@@ -59,7 +58,7 @@ internal static class TaskReport
         // counted only the successful.
         lines.AddRange(commands.Count == 0
             ? [ui.ReportNoCommands]
-            : (IEnumerable<string>)commands.Select(s => ui.ReportCommand(s.Target, s.ExitCode, s.Declined)));
+            : commands.Select(s => ui.ReportCommand(s.Target, s.ExitCode, s.Declined)));
 
         // The steps that failed (not the declined ones), set apart: each with its exit
         // code, and whether a later step of the same tool on the same target succeeded.
@@ -73,7 +72,7 @@ internal static class TaskReport
         // failure does not.
         lines.AddRange(problems.Count == 0
             ? [ui.ReportNoErrors]
-            : (IEnumerable<string>)problems.Select(x => ui.ReportError(
+            : problems.Select(x => ui.ReportError(
                 x.s.Title + (x.s.ExitCode is { } code ? " — " + ui.ExitCode(code) : string.Empty),
                 steps.Skip(x.i + 1).Any(later => later.Tool == x.s.Tool
                     && later.Target == x.s.Target && later.State == StepState.Done))));

@@ -341,7 +341,7 @@ internal sealed class WorkView : ITerminal, IDisposable
             // given; otherwise it stays null.
             var (commit, commitShort) = _records.Any(TaskReport.IsCommit)
                 ? (true, _projectRoot is null ? null : GitHead.ShortHash(_projectRoot))
-                : (false, (string?)null);
+                : (false, null);
             // A finished task always reports `Answered`; a stopped one uses the given outcome, or
             // `Interrupted` when none is passed.
             var report = TaskReport.Lines(_ui, _records,
@@ -570,8 +570,7 @@ internal sealed class WorkView : ITerminal, IDisposable
         if (!step.HeaderShown
             || (step.Together && !ReferenceEquals(_lastWriter, step) && report.Lines.Count > 0))
         {
-            var header = Header(step, state);
-            Emit(header + "\n");
+            Emit(Header(step, state) + "\n");
         }
         else
             Recolor(step, state);
@@ -1227,13 +1226,12 @@ internal sealed class WorkView : ITerminal, IDisposable
 
     private string Header(Step step, StepState state, int? room = null)
     {
-        var target = step.Target;
         // The target keeps at least 16 characters even in a narrow room.
         var minTarget = 16;
         var size = room ?? (_inner.Width ?? 100) - 1;
         // Four columns are kept for the dot, its space and the parentheses. For example, room 79
         // and action "Read" leave 71 for the target.
-        var name = Fit(target, Math.Max(minTarget, size - step.Action.Length - 4));
+        var name = Fit(step.Target, Math.Max(minTarget, size - step.Action.Length - 4));
         // Without colours the state is shown by a symbol instead of a coloured dot.
         if (!Style.Colors)
             return Symbol(state) + " " + step.Action + "(" + name + ")";
