@@ -43,14 +43,14 @@ internal static class StatusBar
         // so every optional part is kept.
         var limit = width is { } w ? w - 1 : int.MaxValue;
         // Each optional part is switched on in turn and switched off again when the row no longer fits.
-        foreach (var (column, index) in new[] { (right, 0), (right, 1), (left, 1), (left, 2) })
+        foreach (var (side, index) in new[] { (right, 0), (right, 1), (left, 1), (left, 2) })
         {
             // Each part is tested on its own, so a short hint can still fit after a longer part
             // before it was dropped.
-            column[index] = (column[index].Text, true);
+            side[index] = (side[index].Text, true);
             if (LengthOf(left) + Separator.Length + LengthOf(right) > limit)
             {
-                column[index] = (column[index].Text, false);
+                side[index] = (side[index].Text, false);
             }
         }
         string leftText = left[0].Text, rightText = right[^1].Text;

@@ -32,8 +32,8 @@ internal static class TaskReport
         var wrote = steps.Where(s => s is { Tool: "write_file", State: StepState.Done }).ToList();
         // Files are counted once each: two writes to a.txt and one to b.txt give 2, while reads,
         // commands, agent calls and skills are counted per successful step.
-        var wrote_paths = wrote.Select(s => s.Target).Distinct(StringComparer.Ordinal).ToList();
-        lines.Add(ui.ReportDone(wrote_paths.Count,
+        var writtenPaths = wrote.Select(s => s.Target).Distinct(StringComparer.Ordinal).ToList();
+        lines.Add(ui.ReportDone(writtenPaths.Count,
             steps.Count(s => s is { Tool: "read_file", State: StepState.Done }),
             steps.Count(s => s is { Tool: "run_command", State: StepState.Done }),
             steps.Count(s => s is { Tool: "call_agent", State: StepState.Done }),
@@ -45,11 +45,11 @@ internal static class TaskReport
         // Distinct keeps first-write order, so files appear in the order they were first written.
         var paths = wrote.Select(s => s.Target).Distinct(StringComparer.Ordinal).ToList();
         // A path the step list already names is written once.
-        var changed_paths = (changed ?? []).Where(p => !paths.Contains(p)).ToList();
+        var changedPaths = (changed ?? []).Where(p => !paths.Contains(p)).ToList();
         // Written files come before changed ones; with neither, a single no-files line stands in.
-        lines.AddRange(paths.Count + changed_paths.Count == 0
+        lines.AddRange(paths.Count + changedPaths.Count == 0
             ? [ui.ReportNoFiles]
-            : [.. paths.Select(ui.ReportFileWritten), .. changed_paths.Select(ui.ReportFileChanged)]);
+            : [.. paths.Select(ui.ReportFileWritten), .. changedPaths.Select(ui.ReportFileChanged)]);
 
         // The commands, with their exit codes, so a person can check them.
         var commands = steps.Where(s => s.Tool == "run_command").ToList();

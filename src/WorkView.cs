@@ -482,7 +482,7 @@ internal sealed class WorkView : ITerminal, IDisposable
         lock (_gate)
         {
             CloseText();
-            var sized = new List<Step>();
+            var group = new List<Step>();
             foreach (var (tool, input) in calls)
             {
                 var target = TargetOf(tool, input);
@@ -493,9 +493,9 @@ internal sealed class WorkView : ITerminal, IDisposable
                 _queued.Remove(step);
                 step.Together = true;
                 step.Waiting = true;
-                sized.Add(step);
+                group.Add(step);
             }
-            _together.AddRange(sized);
+            _together.AddRange(group);
             _togetherMax = max;
             // The announcement line must be printed above the block, so the block is erased first
             // and redrawn after.
@@ -503,7 +503,7 @@ internal sealed class WorkView : ITerminal, IDisposable
             EnsureLineStart();
             Emit(Style.Dim(_ui.AgentsTogether(calls.Count, max)) + "\n");
             ShowLive();
-            return sized;
+            return group;
         }
     }
 
