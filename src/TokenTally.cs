@@ -9,14 +9,12 @@ namespace RalroRa.QuataVia;
 // Cumulative token counters; Named tells whether any server ever reported a figure.
 
 internal readonly record struct TokenCount(long Sent, long Received, bool Named)
-
 {
     /// <summary>
     /// Named comes from the later snapshot alone, so (150, 40, true) minus (100, 30, false) gives
     /// (50, 10, true).
     /// </summary>
     public static TokenCount operator -(TokenCount now, TokenCount before)
-
         => new(now.Sent - before.Sent, now.Received - before.Received, now.Named);
 }
 
