@@ -32,8 +32,8 @@ internal static class TaskReport
         var wrote = steps.Where(s => s is { Tool: "write_file", State: StepState.Done }).ToList();
         // Files are counted once each: two writes to a.txt and one to b.txt give 2, while reads,
         // commands, agent calls and skills are counted per successful step.
-        var wrote_paths = wrote.Select(s => s.Target).Distinct(StringComparer.Ordinal).ToList();
-        lines.Add(ui.ReportDone(wrote_paths.Count,
+        var writtenPaths = wrote.Select(s => s.Target).Distinct(StringComparer.Ordinal).ToList();
+        lines.Add(ui.ReportDone(writtenPaths.Count,
             steps.Count(s => s is { Tool: "read_file", State: StepState.Done }),
             steps.Count(s => s is { Tool: "run_command", State: StepState.Done }),
             steps.Count(s => s is { Tool: "call_agent", State: StepState.Done }),
@@ -45,12 +45,11 @@ internal static class TaskReport
         // Distinct keeps first-write order, so files appear in the order they were first written.
         var paths = wrote.Select(s => s.Target).Distinct(StringComparer.Ordinal).ToList();
         // A path the step list already names is written once.
-        var changed_paths = (changed ?? []).Where(p => !paths.Contains(p)).ToList();
+        var changedPaths = (changed ?? []).Where(p => !paths.Contains(p)).ToList();
         // Written files come before changed ones; with neither, a single no-files line stands in.
-        lines.AddRange(paths.Count + changed_paths.Count == 0
+        lines.AddRange(paths.Count + changedPaths.Count == 0
             ? [ui.ReportNoFiles]
-            : (IEnumerable<string>)
-                [.. paths.Select(ui.ReportFileWritten), .. changed_paths.Select(ui.ReportFileChanged)]);
+            : [.. paths.Select(ui.ReportFileWritten), .. changedPaths.Select(ui.ReportFileChanged)]);
 
         // The commands, with their exit codes, so a person can check them.
         var commands = steps.Where(s => s.Tool == "run_command").ToList();
@@ -59,7 +58,7 @@ internal static class TaskReport
         // counted only the successful.
         lines.AddRange(commands.Count == 0
             ? [ui.ReportNoCommands]
-            : (IEnumerable<string>)commands.Select(s => ui.ReportCommand(s.Target, s.ExitCode, s.Declined)));
+            : commands.Select(s => ui.ReportCommand(s.Target, s.ExitCode, s.Declined)));
 
         // The steps that failed (not the declined ones), set apart: each with its exit
         // code, and whether a later step of the same tool on the same target succeeded.
@@ -73,7 +72,7 @@ internal static class TaskReport
         // failure does not.
         lines.AddRange(problems.Count == 0
             ? [ui.ReportNoErrors]
-            : (IEnumerable<string>)problems.Select(x => ui.ReportError(
+            : problems.Select(x => ui.ReportError(
                 x.s.Title + (x.s.ExitCode is { } code ? " — " + ui.ExitCode(code) : string.Empty),
                 steps.Skip(x.i + 1).Any(later => later.Tool == x.s.Tool
                     && later.Target == x.s.Target && later.State == StepState.Done))));

@@ -332,7 +332,7 @@ internal sealed class WorkView : ITerminal, IDisposable
             EnsureLineStart();
             // The summary is green when the task finished and drawn in the refusal style when it
             // stopped.
-            Emit((done ? Style.Paint("32", summary) : Style.Refusal(summary)) + "\n");
+            Emit((done ? Style.Paint(TerminalStyle.DoneCode, summary) : Style.Refusal(summary)) + "\n");
 
             foreach (var note in _notes)
                 Emit(note + "\n");
@@ -341,7 +341,7 @@ internal sealed class WorkView : ITerminal, IDisposable
             // given; otherwise it stays null.
             var (commit, commitShort) = _records.Any(TaskReport.IsCommit)
                 ? (true, _projectRoot is null ? null : GitHead.ShortHash(_projectRoot))
-                : (false, (string?)null);
+                : (false, null);
             // A finished task always reports `Answered`; a stopped one uses the given outcome, or
             // `Interrupted` when none is passed.
             var report = TaskReport.Lines(_ui, _records,
@@ -482,7 +482,7 @@ internal sealed class WorkView : ITerminal, IDisposable
         lock (_gate)
         {
             CloseText();
-            var sized = new List<Step>();
+            var group = new List<Step>();
             foreach (var (tool, input) in calls)
             {
                 var target = TargetOf(tool, input);
@@ -493,9 +493,9 @@ internal sealed class WorkView : ITerminal, IDisposable
                 _queued.Remove(step);
                 step.Together = true;
                 step.Waiting = true;
-                sized.Add(step);
+                group.Add(step);
             }
-            _together.AddRange(sized);
+            _together.AddRange(group);
             _togetherMax = max;
             // The announcement line must be printed above the block, so the block is erased first
             // and redrawn after.
@@ -503,7 +503,7 @@ internal sealed class WorkView : ITerminal, IDisposable
             EnsureLineStart();
             Emit(Style.Dim(_ui.AgentsTogether(calls.Count, max)) + "\n");
             ShowLive();
-            return sized;
+            return group;
         }
     }
 
@@ -570,8 +570,7 @@ internal sealed class WorkView : ITerminal, IDisposable
         if (!step.HeaderShown
             || (step.Together && !ReferenceEquals(_lastWriter, step) && report.Lines.Count > 0))
         {
-            var header = Header(step, state);
-            Emit(header + "\n");
+            Emit(Header(step, state) + "\n");
         }
         else
             Recolor(step, state);
@@ -644,7 +643,7 @@ internal sealed class WorkView : ITerminal, IDisposable
             HideLive();
             EnsureLineStart();
             var line = _ui.TeamStageLine(round, of, role, step);
-            Emit(Style.Paint("32", line) + "\n");
+            Emit(Style.Paint(TerminalStyle.DoneCode, line) + "\n");
             if (_inTask)
                 _log?.Line(line);
             ShowLive();
@@ -663,7 +662,7 @@ internal sealed class WorkView : ITerminal, IDisposable
             CloseText();
             HideLive();
             EnsureLineStart();
-            Emit(Style.Paint("32", line) + "\n");
+            Emit(Style.Paint(TerminalStyle.DoneCode, line) + "\n");
             if (_inTask)
                 _log?.Line(line);
             ShowLive();
@@ -1087,7 +1086,7 @@ internal sealed class WorkView : ITerminal, IDisposable
         _pendingIndent = false;
     }
 
-    private string TextMark() => Style.Paint("32", "●") + " ";
+    private string TextMark() => Style.Paint(TerminalStyle.DoneCode, "●") + " ";
 
     private void Refresh()
     {
@@ -1227,13 +1226,12 @@ internal sealed class WorkView : ITerminal, IDisposable
 
     private string Header(Step step, StepState state, int? room = null)
     {
-        var target = step.Target;
         // The target keeps at least 16 characters even in a narrow room.
         var minTarget = 16;
         var size = room ?? (_inner.Width ?? 100) - 1;
         // Four columns are kept for the dot, its space and the parentheses. For example, room 79
         // and action "Read" leave 71 for the target.
-        var name = Fit(target, Math.Max(minTarget, size - step.Action.Length - 4));
+        var name = Fit(step.Target, Math.Max(minTarget, size - step.Action.Length - 4));
         // Without colours the state is shown by a symbol instead of a coloured dot.
         if (!Style.Colors)
             return Symbol(state) + " " + step.Action + "(" + name + ")";
@@ -1241,10 +1239,10 @@ internal sealed class WorkView : ITerminal, IDisposable
         // queued and red for anything else.
         string color = state switch
         {
-            StepState.Done => "32",
-            StepState.Running => "38;5;216",
-            StepState.Queued => "90",
-            _ => "31",
+            StepState.Done => TerminalStyle.DoneCode,
+            StepState.Running => TerminalStyle.AccentCode,
+            StepState.Queued => TerminalStyle.QueuedCode,
+            _ => TerminalStyle.RefusalCode,
         };
         return Style.Paint(color, "●") + " " + Style.Bold(step.Action) +
                Style.Dim("(" + name + ")");
