@@ -10,7 +10,7 @@ internal sealed record CommandResult(
     CommandOutcome Outcome,
     /// <summary>Set by commands that ran a skill: its text is the model's next input, not the developer's.</summary>
     string? SkillText = null,
-    /// <summary>Set by /team when the developer confirms: the task to submit. It starts a turn — the agent orchestrates the team — outside the per-machine grants Phase 15 retires.</summary>
+    /// <summary>Set by /team when the developer confirms: the task to submit. It starts a turn — the agent orchestrates the team — outside the per-machine grants.</summary>
     TeamTask? Team = null,
     /// <summary>Set by /commit when the developer confirms: the exact message. It commits itself on the host — every staged change, never another ref — then starts a turn; git shows what qwen changed after, from outside the grant it never wrote.</summary>
     string? CommitWords = null)
@@ -24,5 +24,5 @@ internal sealed record CommandResult(
     public static readonly CommandResult Exit = new(CommandOutcome.Exit);
 }
 
-/// <summary>One slave of the lobby, as PROTOCOL §17.3 answers it to `bridge:read` — what the developer sees.</summary>
+/// <summary>One slave of the lobby, as `bridge:read` answers it — what the developer sees.</summary>
 internal sealed record MachineView(string Name, DateTimeOffset? ConnectedAtUtc);
