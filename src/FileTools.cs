@@ -136,9 +136,9 @@ internal sealed class ProjectFileTools
     private ToolResult List(string path)
     {
         // On failure, TryResolve hands back the reason text, which goes to the model as is.
-        if (!_boundary.TryResolve(path, out var directory, out var not))
+        if (!_boundary.TryResolve(path, out var directory, out var refusal))
         {
-            return new ToolResult(not!, true);
+            return new ToolResult(refusal, true);
         }
         if (!Directory.Exists(directory))
         {
@@ -153,11 +153,11 @@ internal sealed class ProjectFileTools
         pending.Push(directory);
         while (pending.Count > 0 && !truncated)
         {
-            foreach (var system in new DirectoryInfo(pending.Pop()).EnumerateFileSystemInfos().OrderBy(entry => entry.Name, StringComparer.Ordinal))
+            foreach (var info in new DirectoryInfo(pending.Pop()).EnumerateFileSystemInfos().OrderBy(entry => entry.Name, StringComparer.Ordinal))
             {
                 // .git is skipped at every depth, along with any entry the boundary will not
                 // resolve.
-                if (system.Name == ".git" || !_boundary.TryResolve(system.FullName, out var full, out _))
+                if (info.Name == ".git" || !_boundary.TryResolve(info.FullName, out var full, out _))
                 {
                     continue;
                 }
@@ -171,12 +171,12 @@ internal sealed class ProjectFileTools
 
                 // Only folders that are not links get a '/' and are descended into, so a linked
                 // folder is listed as a plain entry and its target is not walked.
-                var isFolder = system is DirectoryInfo { LinkTarget: null };
+                var isFolder = info is DirectoryInfo { LinkTarget: null };
                 // Paths are relative to the project root, not to the listed folder.
-                entries.Add(_boundary.Relative(system.FullName) + (isFolder ? "/" : string.Empty));
+                entries.Add(_boundary.Relative(info.FullName) + (isFolder ? "/" : string.Empty));
                 if (isFolder)
                 {
-                    pending.Push(system.FullName);
+                    pending.Push(info.FullName);
                 }
             }
         }
@@ -198,9 +198,9 @@ internal sealed class ProjectFileTools
 
     private ToolResult Read(string? path)
     {
-        if (!_boundary.TryResolve(path, out var file, out var not))
+        if (!_boundary.TryResolve(path, out var file, out var refusal))
         {
-            return new ToolResult(not!, true);
+            return new ToolResult(refusal, true);
         }
         if (!File.Exists(file))
         {
@@ -225,9 +225,9 @@ internal sealed class ProjectFileTools
         {
             return new ToolResult("The 'content' argument is required.", true);
         }
-        if (!_boundary.TryResolve(path, out var file, out var not))
+        if (!_boundary.TryResolve(path, out var file, out var refusal))
         {
-            return new ToolResult(not!, true);
+            return new ToolResult(refusal, true);
         }
         if (Directory.Exists(file))
         {
@@ -256,7 +256,7 @@ internal sealed class ProjectFileTools
         // Without hooks the verdict is NoHook. A hook can return a refusal result along with its
         // verdict.
         var (verdict, refused) = _hooks is null
-            ? (WriteVerdict.NoHook, (ToolResult?)null)
+            ? (WriteVerdict.NoHook, null)
             : _hooks.BeforeWrite(file, bytes.Length, existed);
         if (verdict == WriteVerdict.Refused)
         {
