@@ -34,20 +34,20 @@ static class AutoCommandRules
     {
         // Trimming first means a trailing newline from pasted input does not match the newline
         // entries of ShellSigns; only a line break inside the command does.
-        var w = command.Trim();
+        var line = command.Trim();
 
         // ;  &  |  <  >  `  $  (  )  are not arguments. {  } are not either,
         // and the backslash is the quote a shell reads last: `rm \-rf x` is
         // `rm` and `-rf`, not a word that happens to say one. ^ is cmd.exe's.
-        if (w.Length == 0 || w.IndexOfAny(ShellSigns) >= 0)
+        if (line.Length == 0 || line.IndexOfAny(ShellSigns) >= 0)
             return AutoAskReason.ShellSigns;
 
         // A path that leaves the project is asked for before anything else.
-        if (CommandReach.LeavesProject(w))
+        if (CommandReach.LeavesProject(line))
             return AutoAskReason.Outside;
 
         // Words are split on spaces and tabs only; line breaks were already refused above.
-        var words = new List<string>(w.Split([' ', '\t'], System.StringSplitOptions.RemoveEmptyEntries));
+        var words = new List<string>(line.Split([' ', '\t'], System.StringSplitOptions.RemoveEmptyEntries));
         // Quotes are removed inside each word, the way a shell joins quoted pieces, so `r'm' -rf
         // x` becomes the word `rm` and is caught by Deleting instead of passing as an unknown
         // name.
@@ -131,11 +131,11 @@ static class AutoCommandRules
     {
         // Backslashes become slashes so Windows and Unix directory separators are cut the same
         // way.
-        var parts = word.Replace('\\', '/');
+        var path = word.Replace('\\', '/');
         // Everything after the last slash is kept; with no slash LastIndexOf gives -1 and the
         // whole word is kept. Lowercasing here lets the ordinal EndsWith below match `.EXE` as
         // well.
-        var name = parts[(parts.LastIndexOf('/') + 1)..].ToLowerInvariant();
+        var name = path[(path.LastIndexOf('/') + 1)..].ToLowerInvariant();
         // At most one extension is stripped: `git.exe` becomes `git`, while `.exe` on its own
         // stays `.exe` because of the length test.
         foreach (var ext in new[] { ".exe", ".cmd", ".bat", ".com", ".ps1" })
