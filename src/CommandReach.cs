@@ -29,38 +29,38 @@ internal static partial class CommandReach
         // '=' and ',' split words too, so "--out=../bin" yields the word "../bin" and is caught.
         foreach (var word in command.Split(WordBreaks, StringSplitOptions.RemoveEmptyEntries))
         {
-            var mark = word.Replace("\"", string.Empty).Replace("'", string.Empty);
-            // A word made only of quotes is skipped, which keeps mark[0] below in range.
-            if (mark.Length == 0)
+            var unquoted = word.Replace("\"", string.Empty).Replace("'", string.Empty);
+            // A word made only of quotes is skipped, which keeps unquoted[0] below in range.
+            if (unquoted.Length == 0)
             {
                 continue;
             }
 
             // The order of the checks decides the sign: "cd.." is reported as ChangeFolder, not
             // ParentFolder.
-            if (ChangeFolderWord().IsMatch(mark))
+            if (ChangeFolderWord().IsMatch(unquoted))
             {
                 return ChangeFolder;
             }
 
             // The percent form needs a name of two or more characters, as in %PATH%.
-            if (mark.Contains('$') || EnvironmentVariable().IsMatch(mark))
+            if (unquoted.Contains('$') || EnvironmentVariable().IsMatch(unquoted))
             {
                 return Substitution;
             }
 
-            if (mark[0] == '~')
+            if (unquoted[0] == '~')
             {
                 return HomeFolder;
             }
 
-            if ((mark[0] is '/' or '\\' || DriveLetter().IsMatch(mark)) && !string.Equals(mark, "/dev/null", StringComparison.Ordinal))
+            if ((unquoted[0] is '/' or '\\' || DriveLetter().IsMatch(unquoted)) && !string.Equals(unquoted, "/dev/null", StringComparison.Ordinal))
             {
                 return AbsolutePath;
             }
 
             // Only a whole ".." segment counts; "a..b" does not.
-            if (mark.Split('/', '\\').Contains(ParentFolder))
+            if (unquoted.Split('/', '\\').Contains(ParentFolder))
             {
                 return ParentFolder;
             }
