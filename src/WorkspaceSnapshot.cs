@@ -36,10 +36,10 @@ internal sealed class DeveloperFilesSnapshot
         // these keys.
         var files = new SortedDictionary<string, string>(StringComparer.Ordinal);
         // The project's instructions file at the root.
-        string course = Path.Combine(root, "quatavia.md");
-        if (File.Exists(course))
+        string rulesPath = Path.Combine(root, "quatavia.md");
+        if (File.Exists(rulesPath))
         {
-            files["quatavia.md"] = Fingerprint(course);
+            files["quatavia.md"] = Fingerprint(rulesPath);
         }
 
         Walk(root, Path.Combine(root, ".quatavia"), files);
