@@ -226,10 +226,9 @@ internal sealed record ProjectContext(
             return;
         }
 
-        const string Underscores = "__";
         // The text names tools as mcp__<system>__<action>.
         text.AppendLine(
-            $"Tools named mcp__<system>{Underscores}<action> act in external systems the" +
+            "Tools named mcp__<system>__<action> act in external systems the" +
             $" developer connected ({string.Join(", ", systems)}); the program carries them out on the" +
             " developer's machine with the developer's access. Reading actions run without asking; other" +
             " actions run without asking only when listed in the allowed-system-actions section of the project" +
