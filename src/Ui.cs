@@ -22,7 +22,7 @@ internal sealed partial class Ui
     /// <summary>The text on one line, cut to at most max characters with an ellipsis.</summary>
     public static string OneLine(string text, int max = 200)
     {
-        var line = string.Join(' ', (text ?? string.Empty).Split((char[])['\r', '\n', '\t'], StringSplitOptions.RemoveEmptyEntries)
+        var line = string.Join(' ', (text ?? string.Empty).Split(['\r', '\n', '\t'], StringSplitOptions.RemoveEmptyEntries)
             .Select(p => p.Trim()).Where(p => p.Length > 0));
         return line.Length <= max ? line : line[..Math.Max(0, max - 1)] + "…";
     }
