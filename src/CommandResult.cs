@@ -24,5 +24,5 @@ internal sealed record CommandResult(
     public static readonly CommandResult Exit = new(CommandOutcome.Exit);
 }
 
-/// <summary>One slave of the lobby, as `bridge:read` answers it — what the developer sees.</summary>
+/// <summary>This machine as the server knows it — what the developer sees.</summary>
 internal sealed record MachineView(string Name, DateTimeOffset? ConnectedAtUtc);
