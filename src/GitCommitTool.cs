@@ -234,7 +234,7 @@ internal static class GitFacts
         var remoteName = remote.Output.Trim();
         var mergeRef = merge.Output.Trim();
         // A remote of "." means the upstream is a local branch. Example: merge "refs/heads/main"
-        // gives Base "main".
+        // gives Branch "main".
         if (!remote.Ok || !merge.Ok || remoteName.Length == 0 || remoteName == "." ||
             !mergeRef.StartsWith("refs/heads/", StringComparison.Ordinal))
         {
@@ -311,9 +311,8 @@ internal sealed class GitCommitTool
     {
         // Files in this set are refused later as leftovers, so it has to be read before the task
         // edits anything.
-        var before = await GitFacts.ChangedAsync(_git, ct);
         // Outside a repository the baseline is empty.
-        _before = before ?? new HashSet<string>();
+        _before = await GitFacts.ChangedAsync(_git, ct) ?? new HashSet<string>();
         // Cleared so that a non-null LastHash afterwards means this tool committed since the
         // baseline.
         LastHash = null;
@@ -412,17 +411,15 @@ internal sealed class GitCommitTool
         }
 
         // The exact file set, when the program named one: all of it in one commit.
+        if (RequiredFiles is { } required)
         {
-            if (RequiredFiles is { } required)
+            // Compared after duplicates are removed, by exact string. Example: required a, b
+            // and listed a, c give "Missing: b" and "Not of this commit: c".
+            var missing = required.Where(f => !resolved.Contains(f)).ToList();
+            var extra = resolved.Where(f => !required.Contains(f)).ToList();
+            if (missing.Count > 0 || extra.Count > 0)
             {
-                // Compared after duplicates are removed, by exact string. Example: required a, b
-                // and listed a, c give "Missing: b" and "Not of this commit: c".
-                var missing = required.Where(f => !resolved.Contains(f)).ToList();
-                var extra = resolved.Where(f => !required.Contains(f)).ToList();
-                if (missing.Count > 0 || extra.Count > 0)
-                {
-                    return Refuse("This commit must take exactly these files in ONE commit — the code and its documentation together, not in parts: " + string.Join(", ", required) + (missing.Count > 0 ? ". Missing: " + string.Join(", ", missing) : string.Empty) + (extra.Count > 0 ? ". Not of this commit: " + string.Join(", ", extra) : string.Empty) + ". Nothing was committed.");
-                }
+                return Refuse("This commit must take exactly these files in ONE commit — the code and its documentation together, not in parts: " + string.Join(", ", required) + (missing.Count > 0 ? ". Missing: " + string.Join(", ", missing) : string.Empty) + (extra.Count > 0 ? ". Not of this commit: " + string.Join(", ", extra) : string.Empty) + ". Nothing was committed.");
             }
         }
 
@@ -433,21 +430,19 @@ internal sealed class GitCommitTool
         {
             return Refuse("The project folder is not a git repository (or git could not be run): nothing was committed.");
         }
+        // Only the first unchanged file in listed order is named.
+        var unchanged = resolved.FirstOrDefault(f => !changed.Contains(f));
+        if (unchanged is not null)
         {
-            // Only the first unchanged file in listed order is named.
-            var unchanged = resolved.FirstOrDefault(f => !changed.Contains(f));
-            if (unchanged is not null)
-            {
-                return Refuse($"'{unchanged}' has no changes to commit.");
-            }
-            // Files that already had changes at the baseline may not be committed: they are the
-            // developer's own work, and putting them into this commit would claim them for the task.
-            var leftover = resolved.FirstOrDefault(f => _before?.Contains(f) == true);
-            // With _before null the comparison is never true, so no file is refused as a leftover.
-            if (leftover is not null)
-            {
-                return Refuse($"'{leftover}' already had uncommitted changes before this task started: they are not this task's work, so it is not committed. The developer commits it.");
-            }
+            return Refuse($"'{unchanged}' has no changes to commit.");
+        }
+        // Files that already had changes at the baseline may not be committed: they are the
+        // developer's own work, and putting them into this commit would claim them for the task.
+        var leftover = resolved.FirstOrDefault(f => _before?.Contains(f) == true);
+        // With _before null the comparison is never true, so no file is refused as a leftover.
+        if (leftover is not null)
+        {
+            return Refuse($"'{leftover}' already had uncommitted changes before this task started: they are not this task's work, so it is not committed. The developer commits it.");
         }
 
         // Auto mode commits without asking; asked also marks the report as not made in auto mode.
