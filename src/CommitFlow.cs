@@ -23,7 +23,7 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
     /// </summary>
     internal const int DiffChars = 20000;
 
-    private ICommitCrew Git { get; } = crew;
+    private ICommitCrew Crew { get; } = crew;
 
     private ITerminal Terminal { get; } = terminal;
 
@@ -51,8 +51,8 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
     {
         // Pushed is cleared first so that every early return leaves it false.
         Pushed = false;
-        var list = await Git.ChangedAsync(cancellationToken);
-        if (list is null)
+        var changed = await Crew.ChangedAsync(cancellationToken);
+        if (changed is null)
         {
             // No git: there is nothing to commit and nobody to git-push.
             Say(Ui.CommitNotGit);
@@ -60,7 +60,7 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
         }
 
         // The project's own settings never go into a commit of the project's code.
-        var hidden = list.Keys.Where(IsDeveloperOnly).Order(StringComparer.Ordinal).ToList();
+        var hidden = changed.Keys.Where(IsDeveloperOnly).Order(StringComparer.Ordinal).ToList();
         // The developer sees what was left out before anything else happens.
         if (hidden.Count > 0)
         {
@@ -68,7 +68,7 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
         }
 
         // Ordinal order keeps the file lists in prompts and messages stable from run to run.
-        var files = list.Keys.Where(file => !IsDeveloperOnly(file)).Order(StringComparer.Ordinal).ToList();
+        var files = changed.Keys.Where(file => !IsDeveloperOnly(file)).Order(StringComparer.Ordinal).ToList();
         // Only developer-only files changed, so nothing is left to commit.
         if (files.Count == 0)
         {
@@ -92,7 +92,7 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
         }
 
         // GitHub last: pushing answers for everything the commit holds.
-        var upstream = await Git.UpstreamAsync(cancellationToken);
+        var upstream = await Crew.UpstreamAsync(cancellationToken);
         // Without an upstream the commit stays local, and no question is asked.
         if (upstream is null)
         {
@@ -108,10 +108,9 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
             return CommitEnd.Committed;
         }
 
-        var push = await Git.PushAsync(upstream.Value.Remote, upstream.Value.Branch, cancellationToken);
+        var push = await Crew.PushAsync(upstream.Value.Remote, upstream.Value.Branch, cancellationToken);
         Pushed = push.Ok;
-        var line = push.Ok ? Ui.TeamPushed(upstream.Value.Remote + "/" + upstream.Value.Branch) : Ui.TeamPushFailed(push.ExitCode);
-        Say(line);
+        Say(push.Ok ? Ui.TeamPushed(upstream.Value.Remote + "/" + upstream.Value.Branch) : Ui.TeamPushFailed(push.ExitCode));
         if (!push.Ok)
         {
             // On failure only the last five lines of git's output are shown, indented.
@@ -137,7 +136,7 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
         Commit = null;
         Commented = false;
         DocsFiles = Array.Empty<string>();
-        var diff = await Git.DiffAsync(files, cancellationToken);
+        var diff = await Crew.DiffAsync(files, cancellationToken);
         // A file counts as new when its own "diff --git" header is missing; DiffAsync turns
         // renames off, so both paths in a header are the same. When the diff comes back empty,
         // every file lands here.
@@ -159,8 +158,8 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
             Terminal.WriteLine(Ui.CommitStage(Ui.CommitStepDocs));
             // This snapshot of paths and stamps is taken before the role runs. A file that was
             // already changed counts as written only if its stamp moves.
-            var before = await Git.ChangedAsync(cancellationToken);
-            var docs = await Git.RunDocsAsync(DocsTask(Git.DocsFolder, files, untracked, diff, jira, about),
+            var before = await Crew.ChangedAsync(cancellationToken);
+            var docs = await Crew.RunDocsAsync(DocsTask(Crew.DocsFolder, files, untracked, diff, jira, about),
                 about.Length > 0 ? about : Ui.CommitDocsShown, cancellationToken);
             // Any end other than Done stops the flow before anything is committed.
             if (docs.Outcome != TurnOutcome.Answered)
@@ -169,23 +168,23 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
                 return null;
             }
 
-            var after = await Git.ChangedAsync(cancellationToken);
+            var after = await Crew.ChangedAsync(cancellationToken);
             // Example: before {a.cs:1} and after {a.cs:1, docs/x.md:2} give ["docs/x.md"].
             var written = Since(before, after);
             // DocsFolder.Contains decides what lies inside the folder the role was told to keep
             // to; a developer-only file is left out below rather than counted here.
-            var outside = written.Where(file => !DocsFolder.Contains(Git.DocsFolder, file) && !IsDeveloperOnly(file)).ToList();
+            var outside = written.Where(file => !DocsFolder.Contains(Crew.DocsFolder, file) && !IsDeveloperOnly(file)).ToList();
             if (outside.Count > 0)
             {
                 // The role works only there; anything it wrote outside stops the
                 // commit, and the list goes over — nothing was committed yet.
-                Say(Ui.CommitDocsOutside(Git.DocsFolder, outside));
+                Say(Ui.CommitDocsOutside(Crew.DocsFolder, outside));
                 return null;
             }
 
             // quatavia.md belongs only to the developer: it never goes into a commit of
             // the project's code, even when this session changed it.
-            DocsFiles = written.Where(file => DocsFolder.Contains(Git.DocsFolder, file)).Where(file => !IsDeveloperOnly(file)).ToList();
+            DocsFiles = written.Where(file => DocsFolder.Contains(Crew.DocsFolder, file)).Where(file => !IsDeveloperOnly(file)).ToList();
             // A documentation file that is already among the code files is not listed twice.
             all.AddRange(DocsFiles.Where(file => !all.Contains(file)));
             Terminal.WriteLine(DocsFiles.Count > 0 ? Ui.CommitDocsDone(DocsFiles) : Ui.CommitDocsNone);
@@ -196,9 +195,9 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
         // The commit tool: one commit for the code files and the files the
         // documentation role wrote, with a message following the project rules.
         Terminal.WriteLine(Ui.CommitStage(Ui.TeamStepCommit));
-        // The prompt marks each documentation file, and Git.CommitAsync binds the same file list
+        // The prompt marks each documentation file, and Crew.CommitAsync binds the same file list
         // and Jira key to the commit tool.
-        var hash = await Git.CommitAsync(CommitPrompt(context, all, DocsFiles, jira), jira, all, cancellationToken);
+        var hash = await Crew.CommitAsync(CommitPrompt(context, all, DocsFiles, jira), jira, all, cancellationToken);
         if (hash is null)
         {
             Say(Ui.TeamNoCommit);
@@ -222,7 +221,7 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
     private async Task CommentAsync(string jira, string hash, int count, CancellationToken cancellationToken)
     {
         // No MCP tool is classified as a Jira comment, so there is nothing to call.
-        if (Git.JiraComment == JiraCommentReach.NoJira)
+        if (Crew.JiraComment == JiraCommentReach.NoJira)
         {
             // The issue is named, but no tool can comment on it: a comment to a Jira
             // issue needs the Jira system's comment action.
@@ -230,7 +229,7 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
             return;
         }
 
-        if (Git.JiraComment == JiraCommentReach.NotOpenToDocs)
+        if (Crew.JiraComment == JiraCommentReach.NotOpenToDocs)
         {
             // The documentation role may not use the comment action.
             Say(Ui.CommitJiraNotOpen(jira));
@@ -239,11 +238,11 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
 
         Terminal.WriteLine(Ui.CommitStage(Ui.CommitStepJira(jira)));
         // This is the subject of the newest commit, the one just made; it can be null.
-        var subject = await Git.SubjectAsync(cancellationToken);
+        var subject = await Crew.SubjectAsync(cancellationToken);
         var text = Ui.CommitJiraComment(hash, subject, count, DocsFiles, Trivial);
         // Commented is set from the crew's check of the comment call, not from the role's own
         // answer.
-        Commented = await Git.CommentAsync(CommentTask(jira, text), jira, cancellationToken);
+        Commented = await Crew.CommentAsync(CommentTask(jira, text), jira, cancellationToken);
         Say(Commented ? Ui.CommitJiraPosted(jira) : Ui.CommitJiraNotPosted(jira));
     }
 
@@ -274,14 +273,14 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
         }
 
         // No branch (a detached HEAD): the branch step is skipped.
-        var branch = await Git.BranchAsync(cancellationToken);
+        var branch = await Crew.BranchAsync(cancellationToken);
         // BranchAsync answers null on a detached HEAD, and then the question is asked.
-        var off = branch is null ? null : BranchKey(branch);
-        if (off is not null)
+        var fromBranch = branch is null ? null : BranchKey(branch);
+        if (fromBranch is not null)
         {
-            // off is non-null only when branch was non-null.
-            Terminal.WriteLine(Ui.CommitJira(off, Ui.CommitJiraFromBranch(branch!)));
-            return off;
+            // fromBranch is non-null only when branch was non-null.
+            Terminal.WriteLine(Ui.CommitJira(fromBranch, Ui.CommitJiraFromBranch(branch!)));
+            return fromBranch;
         }
 
         Terminal.Write(Ui.CommitJiraQuestion);
