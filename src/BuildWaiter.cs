@@ -19,8 +19,8 @@ namespace RalroRa.QuataVia;
 /// <remarks>The wait reads its progress from the build system one poll at a time, here in the program — never through the model.</remarks>
 internal sealed class BuildWaiter(McpHub? hub, IGit git, ITerminal terminal, Ui ui, WorkView? view = null,
     Func<TimeSpan, CancellationToken, Task>? delay = null, Func<BuildRepo, IBuildSource>? sources = null) {
-    /// <summary>The first pause after the build system refuses a poll: long enough that the next look means something (audit
-    /// item 1). Each further refusal doubles it, up to <see cref="MaxRefusalPause"/>.</summary>
+    /// <summary>The first pause after the build system refuses a poll: long enough that the next look means something.
+    /// Each further refusal doubles it, up to <see cref="MaxRefusalPause"/>.</summary>
     internal static readonly TimeSpan FirstRefusalPause = TimeSpan.FromMinutes(1);
 
     /// <summary>
@@ -66,8 +66,7 @@ internal sealed class BuildWaiter(McpHub? hub, IGit git, ITerminal terminal, Ui 
     }
 
     /// <summary>What the model is told about the build. A red build prints every named step's log tail SEPARATELY with its title: two
-    /// failed steps are two fixes, and one merged line without its step name makes the model misdiagnose the second one
-    /// (Run 51 t0038, which Run 52 reproduced and the per-step tails fix).</summary>
+    /// failed steps are two fixes, and one merged line without its step name makes the model misdiagnose the second one.</summary>
     internal static string ModelText(BuildWait wait) {
         var text = new StringBuilder();
         // TimedOut has two wordings: a refusal is blamed only when no run was ever named and a
@@ -136,8 +135,8 @@ internal sealed class BuildWaiter(McpHub? hub, IGit git, ITerminal terminal, Ui 
 
     /// <summary>Polls until the build has an end, samples the pause of a refused poll, or the waiting limit passes. The path is the
     /// one of the definition: once the system has refused, at least a minute separates two polls, and the pause grows while the
-    /// system stays unreachable — one refusal must not become a dozen retries a minute on a repository with no build system
-    /// (audit item 1), but the limit must also be read from the settings rather than one fixed wall clock in code.</summary>
+    /// system stays unreachable — one refusal must not become a dozen retries a minute on a repository with no build system,
+    /// but the limit must also be read from the settings rather than one fixed wall clock in code.</summary>
     public async Task<BuildWait> WaitAsync(string? commit, int minutes, CancellationToken ct) {
         // Settings supply Step, the normal gap between polls, and Ceiling, the most total waiting
         // allowed.
@@ -147,7 +146,7 @@ internal sealed class BuildWaiter(McpHub? hub, IGit git, ITerminal terminal, Ui 
         // NotConnected; a reason means the commit could not be resolved.
         if (source == null || sha == null) {
             // NoCommit (the native revision reason never crosses): no wait could run, and no cause is invented by the program.
-            // NotConnected says no build system was reached, in its own words (audit item 1).
+            // NotConnected says no build system was reached, in its own words.
             var wait = new BuildWait(reason == null ? BuildEnd.NotConnected : BuildEnd.NoCommit, null, [], TimeSpan.Zero, 0, reason);
             // This early exit writes its line directly instead of going through Abort.
             terminal.WriteLine(wait.Line(ui));
@@ -179,12 +178,12 @@ internal sealed class BuildWaiter(McpHub? hub, IGit git, ITerminal terminal, Ui 
                     pause = TimeSpan.Zero;
                     refusal = null;
                 } catch (BuildSourceException e) {
-                    // The fixed sentence stands — the system's own problem. The wording travels (audit item 2).
+                    // The fixed sentence stands — the system's own problem. The wording travels.
                     return Abort(new BuildWait(BuildEnd.Failed, name, [], waited, polls, Ui.OneLine(e.Message, 200)));
                 } catch (Exception e) when (e is BuildRefusedException or HttpRequestException or IOException ||
                                             (e is OperationCanceledException && !ct.IsCancellationRequested)) {
-                    // Unreachable or refusing: wait longer for each next look (audit item 1) — a refusal that arrives the moment the ask
-                    // returns would loop with no delay, one requested call a turn without ever advancing (Run 26, finding 5).
+                    // Unreachable or refusing: wait longer for each next look — a refusal that arrives the moment the ask
+                    // returns would loop with no delay, one requested call a turn without ever advancing.
                     pause = pause == TimeSpan.Zero ? FirstRefusalPause : TimeSpan.FromTicks(Math.Min(pause.Ticks * 2, MaxRefusalPause.Ticks));
                     // A cancellation the caller's token did not request also lands here and counts
                     // as a refusal.
