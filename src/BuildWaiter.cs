@@ -56,9 +56,9 @@ internal sealed class BuildWaiter(McpHub? hub, IGit git, ITerminal terminal, Ui 
         // Any input that is not an object with a string commit falls back to null, which
         // SourceAsync turns into HEAD.
         var commit = input.ValueKind == JsonValueKind.Object && input.TryGetProperty("commit", out var c) && c.ValueKind == JsonValueKind.String ? c.GetString() : null;
-        // The value 30 is passed as the minutes argument, which BuildWaitSettings.For turns into
+        // The default wait is passed as the minutes argument, which BuildWaitSettings.For turns into
         // the step and the ceiling.
-        var wait = await WaitAsync(commit, 30, ct);
+        var wait = await WaitAsync(commit, BuildWaitSettings.DefaultMinutes, ct);
         // The error flag is set for every end except Green, so Paused, TimedOut and NotConnected
         // also come back as errors.
         return new ToolResult(ModelText(wait), wait.End != BuildEnd.Green,
@@ -111,13 +111,13 @@ internal sealed class BuildWaiter(McpHub? hub, IGit git, ITerminal terminal, Ui 
         // GitLab server hosts are handed to the parser so a self-hosted GitLab address is
         // recognised; servers whose address is not absolute are dropped by OfType.
         var gitLabHosts = hub?.Servers.Where(s => s.System == McpSystem.GitLab).Select(s => HostOf(s.Url)).OfType<string>().ToList() ?? [];
-        var runnersAttached = hub?.Servers.Any(s => s.State == McpState.Connected && s.System == McpSystem.GitHub) == true;
+        var gitHubConnected = hub?.Servers.Any(s => s.State == McpState.Connected && s.System == McpSystem.GitHub) == true;
         // When get-url fails, no repo is parsed and the wait ends as not connected.
-        var repo = url.Ok ? BuildRepo.Parse(url.Output, gitLabHosts, runnersAttached) : null;
+        var repo = url.Ok ? BuildRepo.Parse(url.Output, gitLabHosts, gitHubConnected) : null;
         if (repo == null) return (null, sha, null, null); // no build system: the wait ends NotConnected at once
 
         // One seam prints its method: the wait and a push must agree about the system, so BOTH go through it.
-        if (sources?.Invoke(repo) is { } waiting) return (waiting, sha, upstream?.Branch, null);
+        if (sources?.Invoke(repo) is { } injected) return (injected, sha, upstream?.Branch, null);
         // The first connected server of the repo's system wins; for GitLab the host must also
         // match, compared case-insensitively.
         var server = hub?.Servers.FirstOrDefault(s => s.State == McpState.Connected && s.System == repo.System &&
@@ -271,7 +271,7 @@ internal sealed class BuildWaiter(McpHub? hub, IGit git, ITerminal terminal, Ui 
             terminal.WriteLine(ui.BuildFailedStep(failure.Step));
             // Each failed step shows only the last five lines of its tail, indented four spaces
             // and passed through Printable.
-            foreach (var lines in ProjectFileTools.LinesOf(failure.LogTail).TakeLast(5)) terminal.WriteLine("    " + Ui.Printable(lines));
+            foreach (var logLine in ProjectFileTools.LinesOf(failure.LogTail).TakeLast(5)) terminal.WriteLine("    " + Ui.Printable(logLine));
         }
 
         return wait;
