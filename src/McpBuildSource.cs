@@ -58,9 +58,9 @@ internal abstract class McpBuildSource(McpHub hub, McpServer server, BuildRepo r
         }
         // A name the schema requires that no wanted part filled stops the call here, before the
         // tool is invoked.
-        if (schema.ValueKind == JsonValueKind.Object && schema.TryGetProperty("required", out var required2)
-            && required2.ValueKind == JsonValueKind.Array
-            && required2.EnumerateArray().Select(r => r.ValueKind == JsonValueKind.String ? r.GetString() : null)
+        if (schema.ValueKind == JsonValueKind.Object && schema.TryGetProperty("required", out var requiredNames)
+            && requiredNames.ValueKind == JsonValueKind.Array
+            && requiredNames.EnumerateArray().Select(r => r.ValueKind == JsonValueKind.String ? r.GetString() : null)
                 .FirstOrDefault(r => r is not null && !args.ContainsKey(r)) is { } gap)
             throw new BuildSourceException($"{server.Name}.{action} needs “{gap}”, which the program cannot fill");
         var result = await hub.ReadByProgramAsync(server, tool, JsonSerializer.SerializeToElement(args), ct);
