@@ -17,16 +17,16 @@ internal static class BuildJson
 {
     public static JsonElement? Parse(string text)
     {
-        var t = text.TrimStart();
+        var trimmed = text.TrimStart();
         // Only text starting with '{' or '[' is tried, so a plain-text reply such as a raw log
         // gives null without a parse exception.
-        if (t.Length == 0 || (t[0] != '{' && t[0] != '['))
+        if (trimmed.Length == 0 || (trimmed[0] != '{' && trimmed[0] != '['))
             return null;
         // Clone gives an element that does not depend on the parsed document, which is then
         // disposed; malformed JSON gives null.
         try
         {
-            using var document = JsonDocument.Parse(t);
+            using var document = JsonDocument.Parse(trimmed);
             return document.RootElement.Clone();
         }
         catch (JsonException) { return null; }

@@ -27,16 +27,16 @@ internal sealed partial record BuildRepo(McpSystem System, string Host, string O
         IReadOnlyCollection<string> gitLabHosts,
         bool gitHub)
     {
-        var @url = remoteUrl.Trim();
+        var url = remoteUrl.Trim();
         string host;
         string path;
-        if (Uri.TryCreate(@url, UriKind.Absolute, out var uri)
+        if (Uri.TryCreate(url, UriKind.Absolute, out var uri)
             && uri.Scheme is "https" or "http" or "ssh" or "git")
         {
             host = uri.Host;
             path = uri.AbsolutePath;
         }
-        else if (ScpLike().Match(@url) is { Success: true } scp)
+        else if (ScpLike().Match(url) is { Success: true } scp)
         {
             host = scp.Groups[1].Value;
             path = scp.Groups[2].Value;

@@ -12,5 +12,4 @@ internal static class BuildRunName
         number is { Length: > 0 and <= 20 } n && n.All(char.IsAsciiDigit)
             ? title + " #" + n
             : title;
-
 }
