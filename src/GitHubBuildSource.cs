@@ -83,7 +83,7 @@ internal sealed class GitHubBuildSource(McpHub hub, McpServer server, BuildRepo 
                 // asking for content and the last 200 lines.
                 string log = jobId is null || !Has(JobLogs)
                     ? string.Empty
-                    : await LogOrEmptyAsync(async () => BuildJson.LogText(await ReadAsync(JobLogs, ct, new(Owner, Repo.Owner, true), new(RepoName, Repo.Name, true), new(["job_id"], long.TryParse(jobId, out long jid) ? jid : jobId, true), new(["return_content"], true, false), new(["tail_lines"], 200, false)), "logs_content", "content", "logs", "log"));
+                    : await LogOrEmptyAsync(async () => BuildJson.LogText(await ReadAsync(JobLogs, ct, new(Owner, Repo.Owner, true), new(RepoName, Repo.Name, true), new(["job_id"], long.TryParse(jobId, out long jid) ? jid : jobId, true), new(["return_content"], true, false), new(["tail_lines"], BuildLog.MaxLines, false)), "logs_content", "content", "logs", "log"));
                 logs.Add((name, log));
             }
             // Stops visiting further runs once three logs are held.
