@@ -57,8 +57,7 @@ static class GitFolder
             // becomes Unknown.
             if (process.ExitCode != 0)
             {
-                var error = errorTask.Result;
-                return error.Contains("not a git repository", System.StringComparison.OrdinalIgnoreCase)
+                return errorTask.Result.Contains("not a git repository", System.StringComparison.OrdinalIgnoreCase)
                     ? FolderCheck.NothingSaved
                     : FolderCheck.Unknown; // any other failure of git
             }
@@ -126,8 +125,8 @@ sealed record BudgetReading(
                 "not_granted" => new BudgetReading(BudgetState.NotGranted),
 
                 // An ok state without a readable month window says nothing.
-                "ok" => PercentOf(body, "month") is { } left
-                    ? new BudgetReading(BudgetState.Ok, left, PercentOf(body, "week"))
+                "ok" => PercentOf(body, "month") is { } monthUsed
+                    ? new BudgetReading(BudgetState.Ok, monthUsed, PercentOf(body, "week"))
                     : Unknown,
 
                 _ => Unknown,
