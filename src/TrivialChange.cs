@@ -36,9 +36,8 @@ internal static class TrivialChange
         List<string> removed = new(), added = new();
         int changed = 0;
         bool inHunk = false;
-        foreach (string raw in diff.Replace("\r\n", "\n").Split('\n'))
+        foreach (string line in diff.Replace("\r\n", "\n").Split('\n'))
         {
-            string line = raw;
             // A file header flushes the previous file's last hunk and leaves hunk mode, so the
             // ---/+++ lines that follow are not counted as removed or added lines.
             if (line.StartsWith("diff --git ", StringComparison.Ordinal))
@@ -108,7 +107,7 @@ internal static class TrivialChange
             changed++;
             // Example: "recieve" to "receive" has a shorter length of 7, so one edit is allowed,
             // and the swapped "ie" costs 1. "teh" to "the" fails the four-letter floor.
-            Boolean close = changed <= MaxTypoWordsPerLine
+            bool close = changed <= MaxTypoWordsPerLine
                 && a[i].All(char.IsLetter) && b[i].All(char.IsLetter)
                 && Math.Min(a[i].Length, b[i].Length) >= MinTypoWordLength
                 && Distance(a[i], b[i]) <= MaxTypoDistance(Math.Min(a[i].Length, b[i].Length));
