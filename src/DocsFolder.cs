@@ -29,7 +29,7 @@ internal static partial class DocsFolder
                 Match match = PathPattern().Match(line);
                 // An unsafe path does not end the search, so later lines under the heading are
                 // still tried.
-                if (match.Success && Safe(match.Groups[1].Value) is { } folder) return folder!;
+                if (match.Success && Safe(match.Groups[1].Value) is { } folder) return folder;
             }
         }
         return Default;
