@@ -43,9 +43,9 @@ internal sealed class CommitCrew(AgentRunner agents, ChatSession orchestrator, G
 
     public async Task<string?> SubjectAsync(CancellationToken cancellationToken)
     {
-        var subject = await git.RunAsync(["log", "-1", "--format=%s"], cancellationToken);
-        var text = subject.Output.Trim();
-        return subject.Ok && text.Length > 0 ? text : null;
+        var log = await git.RunAsync(["log", "-1", "--format=%s"], cancellationToken);
+        var subject = log.Output.Trim();
+        return log.Ok && subject.Length > 0 ? subject : null;
     }
 
     /// <summary>The documentation role's folder, as the project rules name it.</summary>
