@@ -20,11 +20,11 @@ internal static class GitCommitCommand
     /// Does the command make a git commit (after any global options)?
     public static bool Is(string command)
     {
-        foreach (string list in command.Split(Separators, StringSplitOptions.RemoveEmptyEntries))
+        foreach (string segment in command.Split(Separators, StringSplitOptions.RemoveEmptyEntries))
         {
             // Quotes are deleted, not parsed, so a quoted message with spaces spreads over several
             // words.
-            List<string> words = list.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries)
+            List<string> words = segment.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries)
                 .Select(w => w.Replace("\"", string.Empty, StringComparison.Ordinal)
                     .Replace("'", string.Empty, StringComparison.Ordinal).TrimStart('$'))
                 .Where(w => w.Length > 0).ToList();
