@@ -57,7 +57,7 @@ internal sealed record TeamRound
 }
 
 /// <summary>
-/// The QuataVia team cycle (AGENTS.md §6.7): a flow of development stages, a check command
+/// The QuataVia team cycle: a flow of development stages, a check command
 /// and, after a green check, a reviewing stage that rejects with reasons; the cycle repeats
 /// until the check and the review both succeed. Judging is by exit codes only, the roles
 /// each run with their own memory and without removal or exchange, and a pause always ends
@@ -340,7 +340,7 @@ internal sealed partial class TeamCycle
     /// push permission and pushes the commits with the project's own credentials when agreed — the
     /// one route to a remote branch from inside QuataVia, and only after the commit gates passed.
     /// When the push reaches the remote, the CI build of the pushed commit is waited for: a red run
-    /// is returned as a build finding so the program can send the work back (AGENTS.md §6.7a).</summary>
+    /// is returned as a build finding so the program can send the work back.</summary>
     private async Task<BuildWait?> CommitAndAskPushAsync(TeamTask task, IReadOnlyDictionary<string, string>? start, string? jira, CancellationToken ct)
     {
         // Pushed is reset on every attempt, so it describes only the latest commit.
@@ -486,7 +486,7 @@ internal sealed partial class TeamCycle
     }
 
     /// <summary>The text the committer model reads to write the cycle's message — what the cycle did
-    /// and how its gates ended, alongside the owner's task (AGENTS.md §6.7).</summary>
+    /// and how its gates ended, alongside the owner's task.</summary>
     internal static string CommitContext(TeamTask task)
         => "The QuataVia team cycle for this task converged: the check `" + task.Flow.Check + "` exits with code 0"
         + (task.Flow.Review is null ? "." : " and the review answered APPROVE.")
@@ -506,7 +506,7 @@ internal sealed partial class TeamCycle
     }
 
     /// <summary>What a red CI build tells the next round: the committed work is green on the local
-    /// project but its build against the real repository failed (AGENTS.md §6.7a).</summary>
+    /// project but its build against the real repository failed.</summary>
     internal static string BuildFindings(BuildWait build)
         => "The changes were committed and pushed, and the CI build " + build.Run + " is red. The local check "
         + "was green, so look for what differs on the build server. " + BuildWaiter.ModelText(build);
@@ -523,7 +523,7 @@ internal sealed partial class TeamCycle
         return "The review requested changes:\n" + (verdict.Changes.Count == 0 ? "(the review listed none — look again at the task)" : string.Join("\n", verdict.Changes.Select(c => "- " + c)));
     }
 
-    /// <summary>The project's ticket key in a task text, or null (§6.7d): an upper-case project name
+    /// <summary>The project's ticket key in a task text, or null: an upper-case project name
     /// and a number joined by a dash — ABC-1234.</summary>
     internal static string? JiraKey(string text)
     {

@@ -2,7 +2,7 @@ namespace RalroRa.QuataVia;
 
 /// <summary>
 /// A team flow file: the named development steps, the checker, the reviewing step and the
-/// check command of an QuataVia team cycle (AGENTS.md §6.7b), with the owner's own
+/// check command of an QuataVia team cycle, with the owner's own
 /// instructions beside the agent instructions. Strict: either a recognized top-level name is
 /// understood — an unknown name, an empty or unsafe command or an impossible round count makes
 /// the whole file an error this iteration, so a configuration is never silently different from
