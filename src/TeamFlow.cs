@@ -8,7 +8,7 @@ namespace RalroRa.QuataVia;
 /// the whole file an error this iteration, so a configuration is never silently different from
 /// what the owner wrote.
 /// </summary>
-internal sealed record TeamFlow(string Name, IReadOnlyList<string> Steps, string? Review, string Fix, string Check, bool CheckFound, int MaxRounds, string? Instructions, string? File, int BuildWaitMinutes = 30)
+internal sealed record TeamFlow(string Name, IReadOnlyList<string> Steps, string? Review, string Fix, string Check, bool CheckFound, int MaxRounds, string? Instructions, string? File, int BuildWaitMinutes = BuildWaitSettings.DefaultMinutes)
 {
     /// <summary>True for the cycle's own steps, with no file behind and no new names to parse.</summary>
     public bool BuiltIn => File is null;

@@ -80,7 +80,7 @@ internal static class TeamFlows
         // check command was found.
         var check = FindCheck(projectRoot);
         return new TeamFlow(DefaultName, [TeamRoles.Development, TeamRoles.Tests],
-            TeamRoles.Review, TeamRoles.Development, check, check != null, DefaultRounds, null, null, 30);
+            TeamRoles.Review, TeamRoles.Development, check, check != null, DefaultRounds, null, null, BuildWaitSettings.DefaultMinutes);
     }
 
     /// <summary>
@@ -212,7 +212,7 @@ internal static class TeamFlows
             check = FindCheck(projectRoot);
             explicitCheck = check != null;
         }
-        var buildWait = 30;
+        var buildWait = BuildWaitSettings.DefaultMinutes;
         var rawWait = Field("build_wait", "ожидание_сборки");
         if (rawWait != null)
         {
@@ -224,7 +224,7 @@ internal static class TeamFlows
                 return null;
             }
             // Waits above 120 are capped, so "300" becomes 120.
-            buildWait = Math.Min(buildWait, 120);
+            buildWait = Math.Min(buildWait, BuildWaitSettings.MaxMinutes);
         }
         // A body of only whitespace is stored as null.
         var final = body.ToString().Trim();
