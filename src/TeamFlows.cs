@@ -206,11 +206,11 @@ internal static class TeamFlows
         // A command written here leaves the flag false; only a command detected from project files
         // sets it to true.
         var check = Field("check", "проверка");
-        var explicitCheck = false;
+        var checkFound = false;
         if (check == null)
         {
             check = FindCheck(projectRoot);
-            explicitCheck = check != null;
+            checkFound = check != null;
         }
         var buildWait = BuildWaitSettings.DefaultMinutes;
         var rawWait = Field("build_wait", "ожидание_сборки");
@@ -228,7 +228,7 @@ internal static class TeamFlows
         }
         // A body of only whitespace is stored as null.
         var final = body.ToString().Trim();
-        return new TeamFlow(name, steps, review, fixRole, check, explicitCheck, rounds,
+        return new TeamFlow(name, steps, review, fixRole, check, checkFound, rounds,
             final.Length == 0 ? null : final, file ?? Folder + "/" + name + ".md", buildWait);
     }
 
