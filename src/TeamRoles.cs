@@ -209,12 +209,11 @@ internal sealed record RolesFile(IReadOnlyDictionary<string, string> Names)
         // A blank role gives a null key, which the dictionary indexer rejects with an exception.
         var key = TeamRoles.Canonical(role)!;
         // Names is copied, so the current instance keeps its mapping; the new name is trimmed.
-        var next = new RolesFile(new Dictionary<string, string>(Names, StringComparer.Ordinal) { [key] = name.Trim() })
+        return new RolesFile(new Dictionary<string, string>(Names, StringComparer.Ordinal) { [key] = name.Trim() })
         {
             // All conflicts for the changed role are dropped, since the new name settles them.
             Conflicts = Conflicts.Where(c => c.Role != key).ToList()
         };
-        return next;
     }
 
     public string Render()
