@@ -132,7 +132,7 @@ internal sealed partial class TeamCycle
                 var before = await _crew.ChangedAsync(ct);
                 // Round one runs every work step in order; later rounds run the single fix role in
                 // their place.
-                var roles = fix ? (IReadOnlyList<string>)[flow.Fix] : flow.Steps;
+                var roles = fix ? [flow.Fix] : flow.Steps;
                 foreach (var role in roles)
                 {
                     Stage(number, flow, role, fix ? _ui.TeamStepFix : _ui.TeamStepWork(role));
