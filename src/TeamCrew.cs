@@ -83,11 +83,11 @@ internal sealed class TeamCrew(
     {
         var relative = await GitFacts.ChangedAsync(git, ct);
         if (relative == null) return null;
-        var work = commands.Root;
+        var root = commands.Root;
         // Keys stay relative and are compared ordinally; each stamp is taken from the file under
         // the command root.
         return relative.ToDictionary(path => path,
-            path => Stamp(Path.Combine(work, path)), StringComparer.Ordinal);
+            path => Stamp(Path.Combine(root, path)), StringComparer.Ordinal);
     }
 
     /// <summary>Stempel je Datei: Länge und Änderungszeit gemeinsam; „gone“ für eine fehlende Datei.</summary>
