@@ -369,9 +369,9 @@ internal sealed class SlashCommands
 
         var names = RolesFile.Load(projectRoot);
         terminal.WriteLine(ui.TeamRolesTitle);
-        foreach (var problem in names.Conflicts)
+        foreach (var conflict in names.Conflicts)
         {
-            terminal.WriteLine(ui.RolesFileConflict(".quatavia/roles.md", problem.Role, problem.Kept, problem.Dropped));
+            terminal.WriteLine(ui.RolesFileConflict(".quatavia/roles.md", conflict.Role, conflict.Kept, conflict.Dropped));
         }
 
         // The roles listed are the steps, then fix, then review when there is one, then the
