@@ -80,7 +80,7 @@ internal static class TeamFlows
         // check command was found.
         var check = FindCheck(projectRoot);
         return new TeamFlow(DefaultName, [TeamRoles.Development, TeamRoles.Tests],
-            TeamRoles.Review, TeamRoles.Development, check, check != null, DefaultRounds, null, null, 30);
+            TeamRoles.Review, TeamRoles.Development, check, check != null, DefaultRounds, null, null, BuildWaitSettings.DefaultMinutes);
     }
 
     /// <summary>
@@ -206,13 +206,13 @@ internal static class TeamFlows
         // A command written here leaves the flag false; only a command detected from project files
         // sets it to true.
         var check = Field("check", "проверка");
-        var explicitCheck = false;
+        var checkFound = false;
         if (check == null)
         {
             check = FindCheck(projectRoot);
-            explicitCheck = check != null;
+            checkFound = check != null;
         }
-        var buildWait = 30;
+        var buildWait = BuildWaitSettings.DefaultMinutes;
         var rawWait = Field("build_wait", "ожидание_сборки");
         if (rawWait != null)
         {
@@ -224,11 +224,11 @@ internal static class TeamFlows
                 return null;
             }
             // Waits above 120 are capped, so "300" becomes 120.
-            buildWait = Math.Min(buildWait, 120);
+            buildWait = Math.Min(buildWait, BuildWaitSettings.MaxMinutes);
         }
         // A body of only whitespace is stored as null.
         var final = body.ToString().Trim();
-        return new TeamFlow(name, steps, review, fixRole, check, explicitCheck, rounds,
+        return new TeamFlow(name, steps, review, fixRole, check, checkFound, rounds,
             final.Length == 0 ? null : final, file ?? Folder + "/" + name + ".md", buildWait);
     }
 
