@@ -161,7 +161,7 @@ internal sealed partial class CommitFlow(ICommitCrew crew, ITerminal terminal, U
             var before = await Crew.ChangedAsync(cancellationToken);
             var docs = await Crew.RunDocsAsync(DocsTask(Crew.DocsFolder, files, untracked, diff, jira, about),
                 about.Length > 0 ? about : Ui.CommitDocsShown, cancellationToken);
-            // Any end other than Done stops the flow before anything is committed.
+            // Any end other than Answered stops the flow before anything is committed.
             if (docs.Outcome != TurnOutcome.Answered)
             {
                 Say(Ui.CommitDocsStopped(docs.Outcome));
