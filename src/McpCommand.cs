@@ -26,9 +26,9 @@ internal static class McpCommand
     internal static readonly IReadOnlyDictionary<string, string> KnownAddresses =
         new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            ["atlassian"] = "https://mcp.atlassian.com/v2/mcp",
-            ["gitlab"] = McpGroups.GitLabUrl("gitlab.com"),
-            ["github"] = "https://api.githubcopilot.com/mcp/",
+            ["atlassian"] = McpGroups.AtlassianUrl,
+            ["gitlab"] = McpGroups.GitLabUrl(McpGroups.GitLabHost),
+            ["github"] = McpGroups.GitHubUrl,
         };
 
     /// Parses and dispatches. Login and logout are asynchronous; everything else is synchronous. The `mcp` outcome
@@ -113,7 +113,7 @@ internal static class McpCommand
         switch (name.ToLowerInvariant())
         {
             case "atlassian":
-                url ??= "https://mcp.atlassian.com/v2/mcp";
+                url ??= McpGroups.AtlassianUrl;
                 system = McpSystem.Atlassian;
                 break;
             case "gitlab":
@@ -122,7 +122,7 @@ internal static class McpCommand
                 // "git.example.org" and then builds the full address from the whole value.
                 if (url == null || !url.Contains("://", StringComparison.Ordinal))
                 {
-                    var host = url ?? "gitlab.com";
+                    var host = url ?? McpGroups.GitLabHost;
                     if (Uri.CheckHostName(host.Split(':')[0]) == UriHostNameType.Unknown)
                     {
                         terminal.WriteLine(ui.McpUrlNotUsable);
@@ -133,7 +133,7 @@ internal static class McpCommand
                 system = McpSystem.GitLab;
                 break;
             case "github":
-                url ??= "https://api.githubcopilot.com/mcp/";
+                url ??= McpGroups.GitHubUrl;
                 system = McpSystem.GitHub;
                 // TryAdd keeps an Authorization header the user gave, so the environment
                 // placeholder is only a default.
@@ -144,7 +144,7 @@ internal static class McpCommand
         // "github".
         if (system != McpSystem.Unknown) name = name.ToLowerInvariant();
         if (url == null) { terminal.WriteLine(ui.McpUsage); return 2; }
-        if (!McpNames.IsServerName(name)) { terminal.WriteLine(ui.McpNameNotUsable(name, 24)); return 2; }
+        if (!McpNames.IsServerName(name)) { terminal.WriteLine(ui.McpNameNotUsable(name, McpNames.MaxServerNameLength)); return 2; }
         if (!McpFiles.IsUsableUrl(url)) { terminal.WriteLine(ui.McpUrlNotUsable); return 2; }
 
         // Any other name is told apart by its address; nothing connects first.
@@ -159,7 +159,7 @@ internal static class McpCommand
         if (chosen != null)
         {
             var stray = McpGroups.Unknown(detected, chosen);
-            if (stray != null && stray.Count > 0) { terminal.WriteLine(ui.McpGroupsUnknown(stray, McpGroups.Known(detected))); return 2; }
+            if (stray.Count > 0) { terminal.WriteLine(ui.McpGroupsUnknown(stray, McpGroups.Known(detected))); return 2; }
         }
 
         // The recorded groups decide what `mcp login` offers, so the recommended subset is recorded too, unless
@@ -167,7 +167,7 @@ internal static class McpCommand
         chosen ??= McpGroups.Defaults(detected).ToList();
         // Recording null means no restriction: `--groups all` gives ["all"] and so null, while no
         // --groups records the product's defaults.
-        var record = chosen.Count == 0 || chosen.Contains("all") ? null : chosen;
+        var record = chosen.Count == 0 || chosen.Contains(McpGroups.All) ? null : chosen;
 
         var file = McpFiles.LoadPersonal(store);
         var existed = file.Servers.ContainsKey(name);
@@ -202,14 +202,14 @@ internal static class McpCommand
         // server.
         if (personal.Servers.TryGetValue(name, out var entry))
         {
-            var by = McpGroups.SystemOf(entry.System, entry.Url);
+            var system = McpGroups.SystemOf(entry.System, entry.Url);
             project.Servers.TryGetValue(name, out var overriding);
-            var groups = McpGroups.Effective(by, entry.Groups,
+            var groups = McpGroups.Effective(system, entry.Groups,
                 project.Groups.TryGetValue(name, out var narrowed) ? narrowed : overriding?.Groups);
             // Headers are returned unexpanded; login expands them at sign-in.
             return (entry.Url, entry.Headers ?? new Dictionary<string, string>(),
                 new McpServer(name, entry.Url, McpSource.Personal, entry.Headers ?? new Dictionary<string, string>(),
-                    by, groups));
+                    system, groups));
         }
         if (project.Servers.TryGetValue(name, out var annexed))
         {
@@ -224,11 +224,11 @@ internal static class McpCommand
                 return null;
             }
             // A project-annexed server never carries headers: it cannot introduce secret-bearing values.
-            var by = McpGroups.SystemOf(annexed.System, annexed.Url);
-            var groups = McpGroups.Effective(by, null,
+            var system = McpGroups.SystemOf(annexed.System, annexed.Url);
+            var groups = McpGroups.Effective(system, null,
                 project.Groups.TryGetValue(name, out var narrowed) ? narrowed : annexed.Groups);
             return (annexed.Url, new Dictionary<string, string>(),
-                new McpServer(name, annexed.Url, McpSource.Project, new Dictionary<string, string>(), by, groups));
+                new McpServer(name, annexed.Url, McpSource.Project, new Dictionary<string, string>(), system, groups));
         }
 
         // Suggests names from both files, with duplicates differing only in case listed once.
@@ -246,10 +246,9 @@ internal static class McpCommand
         if (!McpFiles.IsUsableUrl(found.Url)) { terminal.WriteLine(ui.McpUrlNotUsable); return 2; }
 
         // A missing variable names the variable and nothing else.
-        if (!McpHub.TryExpand(found.Headers, out var expanded, out var hubMissing))
+        if (!McpHub.TryExpand(found.Headers, out var expanded, out var missing))
         {
-            // A false result is relied on to fill hubMissing, hence the null-forgiving operator.
-            terminal.WriteLine(ui.McpFailed(name, ui.McpVariableMissing(hubMissing!)));
+            terminal.WriteLine(ui.McpFailed(name, ui.McpVariableMissing(missing)));
             return 1;
         }
 

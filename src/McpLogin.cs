@@ -32,7 +32,7 @@ sealed class McpLogin
     /// How long one MCP login waits, handshake and browser round trip together.
     internal static readonly TimeSpan LoginCeiling = TimeSpan.FromMinutes(10);
 
-    /// How long one standard-shaped OAuth revocation server is given (§3.6.1.8).
+    /// How long one standard-shaped OAuth revocation server is given.
     internal static readonly TimeSpan RevokeCeiling = TimeSpan.FromSeconds(10);
 
     readonly CredentialStore store;
@@ -189,7 +189,7 @@ sealed class McpLogin
         return null;
     }
 
-    // ---- /mcp logout (section 3.6.1.8) ----
+    // ---- /mcp logout ----
 
     /// Discards the one sign-in for this address and invalidates it at the server, so a stolen
     /// store stops working rather than waiting out its own expiry (OWASP MCP01:2025).

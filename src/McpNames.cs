@@ -12,10 +12,10 @@ using System.Text.RegularExpressions;
 
 namespace RalroRa.QuataVia;
 
-/// Wire-safe names for MCP tools (§3.6.1.7): a server's own name may carry what Mistral rejects
+/// Wire-safe names for MCP tools: a server's own name may carry what Mistral rejects
 static partial class McpNames
 {
-    /// The prefix that marks a wire name as MCP-bound (§3.6.1.20).
+    /// The prefix that marks a wire name as MCP-bound.
     public const string Prefix = "mcp__";
     public const string Separator = "__";
     public const int MaxWireLength = 64; // Mistral's cap; OpenAI's is 64 too
@@ -66,15 +66,15 @@ static partial class McpNames
         return head + clean[..Math.Min(clean.Length, budget)] + "_" + suffix;
     }
 
-    /// Whether one of our wire names is an MCP tool at all (the `mcp__` prefix, §3.6.1.20).
+    /// Whether one of our wire names is an MCP tool at all (the `mcp__` prefix).
     public static bool IsWire(string name) => name is not null && name.StartsWith(Prefix, StringComparison.Ordinal);
 
-    /// What we show for a wire name: the dotted `server.tool` form, else the name itself (§3.6.1.23).
+    /// What we show for a wire name: the dotted `server.tool` form, else the name itself.
     public static string Display(string wire) => IsWire(wire) && wire[Prefix.Length..].IndexOf(Separator, StringComparison.Ordinal) is > 0 and var at
         ? wire[Prefix.Length..][..at] + "." + wire[(Prefix.Length + at + Separator.Length)..]
         : wire;
 
-    /// Reads a user pattern into its server and action part: `github.*`, `github.create_*`, or already our own `mcp__github__*` (§3.6.1.23).
+    /// Reads a user pattern into its server and action part: `github.*`, `github.create_*`, or already our own `mcp__github__*`.
     /// One syntax for MCP and built-ins, so `allow`/`deny` need no second front door.
     public static bool TryParsePattern(string text, out string server, out string action)
     {

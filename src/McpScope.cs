@@ -6,9 +6,9 @@ namespace RalroRa.QuataVia;
 /// <summary>
 /// Holds an MCP hub for as long as it is needed and closes it when disposed.
 /// </summary>
-sealed class McpScope(McpHub hub) : System.IAsyncDisposable
+sealed class McpScope(McpHub hub) : IAsyncDisposable
 {
     public McpHub Hub { get; } = hub;
 
-    public System.Threading.Tasks.ValueTask DisposeAsync() => Hub.CloseAsync();
+    public ValueTask DisposeAsync() => Hub.CloseAsync();
 }

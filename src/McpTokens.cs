@@ -14,7 +14,7 @@ using ModelContextProtocol.Authentication;
 
 namespace RalroRa.QuataVia;
 
-/// One server's sign-in as it sits on disk (§3.6.1.5)
+/// One server's sign-in as it sits on disk
 /// It survives restart and is cleared by reset or the auth-file wipe like the provider keys
 sealed record McpTokenEntry(
     string? AccessToken = null,
@@ -35,7 +35,7 @@ sealed record McpTokenEntry(
     public override string ToString() => $"MCP sign-in {{ AuthorizationServer = {AuthorizationServer}, ExpiresIn = {ExpiresIn} }}";
 }
 
-/// Per-server MCP OAuth tokens (§3.6.1.8) — the SDK's `ITokenCache` persistence, so a restart reconnects without
+/// Per-server MCP OAuth tokens — the SDK's `ITokenCache` persistence, so a restart reconnects without
 /// another browser round trip: the SDK sees the access token and its expiry and refreshes against the recorded
 /// authorization server when it has to. Keyed by the address (not the connection name), so a renamed connection
 /// reuses its tokens, and a changed address can never misreport an old token for the new server.
@@ -307,7 +307,7 @@ internal sealed class McpTokenCache : ITokenCache
             TokenType = entry.TokenType ?? "Bearer",
             ExpiresIn = entry.ExpiresIn is { } expiresIn
                 ? Math.Max(0, expiresIn - (int)McpTokens.RefreshAhead.TotalSeconds)
-                : (int?)null,
+                : null,
             Scope = entry.Scope,
             ObtainedAt = entry.ObtainedAt,
             ClientId = entry.ClientId,
