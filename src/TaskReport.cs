@@ -42,14 +42,13 @@ internal static class TaskReport
         // The files the task wrote — each listed once — and the files it changed
         // without a step of its own to name them.
         lines.Add(ui.ReportFiles);
-        // Distinct keeps first-write order, so files appear in the order they were first written.
-        var paths = wrote.Select(s => s.Target).Distinct(StringComparer.Ordinal).ToList();
         // A path the step list already names is written once.
-        var changedPaths = (changed ?? []).Where(p => !paths.Contains(p)).ToList();
-        // Written files come before changed ones; with neither, a single no-files line stands in.
-        lines.AddRange(paths.Count + changedPaths.Count == 0
+        var changedPaths = (changed ?? []).Where(p => !writtenPaths.Contains(p)).ToList();
+        // Written files come before changed ones, in the order they were first written (Distinct
+        // keeps it); with neither, a single no-files line stands in.
+        lines.AddRange(writtenPaths.Count + changedPaths.Count == 0
             ? [ui.ReportNoFiles]
-            : [.. paths.Select(ui.ReportFileWritten), .. changedPaths.Select(ui.ReportFileChanged)]);
+            : [.. writtenPaths.Select(ui.ReportFileWritten), .. changedPaths.Select(ui.ReportFileChanged)]);
 
         // The commands, with their exit codes, so a person can check them.
         var commands = steps.Where(s => s.Tool == "run_command").ToList();
